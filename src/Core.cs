@@ -4,6 +4,8 @@ using MelonLoader;
 using Rollin.Net;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Rollin.Core), "Rollin", WelteNia.ModVersion.Current, "WelteNia")]
+
 namespace Rollin;
 
 /// <summary>
@@ -39,6 +41,7 @@ public sealed class Core : MelonMod
         Start("tuning effects",    Tuning.Effects.Init);
         Start("tuning menu",       Tuning.Menu.Init);
         Start("stock trim",        Tuning.StockTrim.Init);
+        Start("boost",             Chair.Boost.Init);
 
         Log.Msg("Rollin loaded.");
     }
@@ -76,6 +79,7 @@ public sealed class Core : MelonMod
         Tuning.Menu.Reset();
         Tuning.Cargo.Reset();
         Tuning.StockTrim.Reset();
+        Chair.Boost.Reset();
     }
 
     public override void OnLateUpdate()
@@ -96,6 +100,7 @@ public sealed class Core : MelonMod
         Guard("garage",       Tuning.Garage.Tick);
         Guard("cargo",        Tuning.Cargo.Tick);
         Guard("tuning menu",  Tuning.Menu.Tick);
+        Guard("boost",        Chair.Boost.Tick);
     }
 
     /// <summary>

@@ -54,6 +54,7 @@ namespace Rollin.Net
                 case "req.push":   Push.HostRequest(m.Int(0), m.Int(1), m.Arg(2) == "1"); break;
                 case "req.pushin": Push.HostInput(m.Int(0), m.Int(1), m.Int(2)); break;
                 case "req.tune":   Garage.HostRequest(m.Int(0), m.Arg(1), m.Arg(2)); break;
+                case "req.nitro":  Boost.HostNitro(m.Int(0), m.Arg(1) == "1"); break;
                 case "req.sync":
                     Core.Log.Msg($"[Net] player {m.Arg(0)} asked for the current wheelchairs.");
                     // Swaps are replayed before pushes, so a push is sent after the chair state it
