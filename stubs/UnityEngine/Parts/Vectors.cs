@@ -27,6 +27,7 @@ namespace UnityEngine
         public string ToString(string format, IFormatProvider provider)
         {
             provider ??= CultureInfo.InvariantCulture;
+            if (string.IsNullOrEmpty(format)) format = "F2";
             return "(" + x.ToString(format, provider) + ", " + y.ToString(format, provider) + ")";
         }
     }
@@ -88,6 +89,7 @@ namespace UnityEngine
         public string ToString(string format, IFormatProvider provider)
         {
             provider ??= CultureInfo.InvariantCulture;
+            if (string.IsNullOrEmpty(format)) format = "F2";
             return "(" + x.ToString(format, provider) + ", " + y.ToString(format, provider) + ", "
                 + z.ToString(format, provider) + ")";
         }
