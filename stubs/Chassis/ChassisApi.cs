@@ -287,19 +287,19 @@ namespace Chassis.Api
             }
         }
 
-        /// <summary>The installed parts' stats combined (factors multiply, ride heights add); null when no
-        /// installed part carries stats.</summary>
+        /// <summary>The installed parts' stats combined (factors multiply, ride heights add); stock stats when no
+        /// installed part carries any, null only for no vehicle.</summary>
         public static TuningStats TuningStatsOf(LandVehicle lv)
         {
-            var tune = lv == null ? null : TuneOf(lv, false);
-            if (tune == null) return null;
-            TuningStats sum = null;
+            if (lv == null) return null;
+            var sum = new TuningStats();
+            var tune = TuneOf(lv, false);
+            if (tune == null) return sum;
             foreach (var kv in tune.Values)
             {
                 if (!kv.Key.StartsWith("part.", StringComparison.Ordinal) || !Parts.TryGetValue(kv.Value, out var part)) continue;
                 var s = part.Stats;
                 if (s == null) continue;
-                sum ??= new TuningStats();
                 sum.Torque *= s.Torque; sum.Gearing *= s.Gearing; sum.EnginePitch *= s.EnginePitch; sum.Brake *= s.Brake;
                 sum.RideHeight += s.RideHeight; sum.Spring *= s.Spring; sum.Damper *= s.Damper; sum.Grip *= s.Grip;
                 sum.Steer *= s.Steer; sum.Mass *= s.Mass;

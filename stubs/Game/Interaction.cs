@@ -4,7 +4,6 @@
 // state is Default.
 using System;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -57,13 +56,12 @@ namespace Il2CppScheduleOne.Interaction
                 HoveredObject.StartInteract();
         }
 
-        /// <summary>The nearest enabled interactable whose collider the camera ray hits within its range.
-        /// Nothing while the local player sits in a vehicle.</summary>
+        /// <summary>The nearest enabled interactable whose collider the camera ray hits within its range
+        /// (also from a vehicle seat: the interactables themselves refuse what a seated player may not do).</summary>
         public static InteractableObject Aimed()
         {
             Camera cam = Camera.main;
-            Player me = Player.Local;
-            if (cam == null || (me != null && me.CurrentVehicle != null)) return null;
+            if (cam == null) return null;
             Ray ray = new Ray(cam.transform.position, cam.transform.forward);
             InteractableObject best = null;
             float bestDistance = float.MaxValue;
