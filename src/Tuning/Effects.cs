@@ -421,9 +421,9 @@ internal static class Effects
             if (ps == null) continue;
             if (driving)
             {
-                // Play runs only when the system is not playing, so an already running plume is
-                // not restarted.
-                if (!ps.isPlaying) ps.Play(true);
+                // Play runs only when the system is not emitting, so an already running plume is
+                // not restarted, and a plume still dying out from the last stop emits again.
+                if (!ps.isEmitting) ps.Play(true);
             }
             else if (ps.isEmitting)
                 // Stop emitting but keep the plume rising for a beat - a hard stop vanishing

@@ -166,6 +166,7 @@ namespace Chassis.Api
                 return;
             }
             TryColour(value, out var c, out var metallic, out var smoothness);
+            KeepThroughRepaint();
             if (tune.Paint == null || tune.PaintValue != value)
             {
                 tune.Paint = NewMaterial(PaintName, c);
@@ -187,6 +188,25 @@ namespace Chassis.Api
                 mats[i] = tune.Paint;
                 bm.Renderer.sharedMaterials = mats;
             }
+        }
+
+        private static HarmonyLib.Harmony _repaint;
+
+        /// <summary>The paint survives vanilla's repaint: a postfix on VehicleColor.ApplyColor, ahead of other
+        /// mods' postfixes, puts it back on a painted vehicle's body.</summary>
+        private static void KeepThroughRepaint()
+        {
+            if (_repaint != null) return;
+            _repaint = new HarmonyLib.Harmony("chassis.paint");
+            _repaint.Patch(HarmonyLib.AccessTools.Method(typeof(VehicleColor), nameof(VehicleColor.ApplyColor)),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(TuneLooks), nameof(AfterRepaint)) { priority = HarmonyLib.Priority.High });
+        }
+
+        private static void AfterRepaint(VehicleColor __instance)
+        {
+            var lv = __instance.GetComponentInParent<LandVehicle>();
+            var tune = lv != null ? ChassisApi.TuneOf(lv, false) : null;
+            if (tune != null && tune.Paint != null) Paint(lv, tune);
         }
 
         // ---- neon -----------------------------------------------------------------------------
