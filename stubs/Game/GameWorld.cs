@@ -55,9 +55,10 @@ namespace Il2CppScheduleOne
             g.center = new Vector3(0f, -0.5f, 0f);
             g.size = new Vector3(400f, 1f, 400f);
 
-            // Props first: their keys are built from their index among the scene's roots.
+            // Props first: their keys are built from their index among the scene's roots. The second
+            // stands within reach (2.5 m) of someone seated in a chair made from the first.
             Wheelchair("Wheelchair", new Vector3(0f, 0f, 2f), 180f);
-            Wheelchair("Wheelchair (1)", new Vector3(4f, 0f, 2f), 180f);
+            Wheelchair("Wheelchair (1)", new Vector3(2f, 0f, 2f), 180f);
             Decor();
 
             Manager<GameInput>("GameInput");
