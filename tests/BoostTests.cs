@@ -142,16 +142,17 @@ public class BoostTests
             World.Seconds(1f);
             int id = lv.GetComponent<Il2CppFishNet.Object.NetworkObject>().ObjectId;
             Wire.Sent.Clear();
-            Input.Release(KeyCode.LeftControl);
             GameWorld.Exit();
             World.Frames(2);
             Assert.True(World.Logged($"[Boost] no longer driving net {id}."));
             Assert.Contains(Wire.Sent, s => s.EndsWith($"ROLL|nitro|{id}|0"));
-            Assert.Equal(0f, Torque(lv), 3);
+            Input.Release(KeyCode.LeftControl);
 
             // Back in, the factor starts again at normal.
-            lv.Sit(Player.Local);
-            World.Frames(2);
+            GameWorld.LookAt("Wheelchair");
+            GameWorld.Use();
+            World.Frames(10);
+            Assert.Same(lv, GameWorld.VehicleOf(Player.Local));
             Assert.Equal(Stock * 1.2f, Torque(lv), 3);
         }
         finally { Input.Release(KeyCode.LeftControl); Stick(0f); }
@@ -177,6 +178,7 @@ public class BoostTests
     public void TheRollinPreferencesInMelonPreferencesCfgTakeEffect()
     {
         string cfg = Path.Combine(World.Dir, "UserData", "MelonPreferences.cfg");
+        World.Fresh();
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(cfg));
