@@ -406,8 +406,8 @@ internal static class Push
     internal static void HostReplay()
     {
         // Resending also reaches clients that already know a holder; OnPush releases and sets it
-        // again for them.
-        foreach (var pair in _pushers)
+        // again for them. The host's own OnPush does the same to _pushers, so a snapshot is walked.
+        foreach (var pair in new List<KeyValuePair<int, int>>(_pushers))
             RollinNet.ToAll("push", new[] { pair.Key.ToString(CultureInfo.InvariantCulture),
                 pair.Value.ToString(CultureInfo.InvariantCulture) });
         Core.Log.Msg("[Push] replayed " + _pushers.Count + " pusher(s).");
@@ -445,7 +445,11 @@ internal static class Push
     [HarmonyPatch(typeof(LandVehicle), nameof(LandVehicle.UpdateSteerAngle))]
     private static class SteerPatch
     {
-        private static void Postfix(LandVehicle __instance)
+        // The game's own step has already eased the angle back toward the rider's stick, so the
+        // pusher's ease starts from the angle before it, or the two cancel after one step.
+        private static void Prefix(LandVehicle __instance, out float __state) => __state = __instance.CurrentSteerAngle;
+
+        private static void Postfix(LandVehicle __instance, float __state)
         {
             if (_input.Count == 0 || !__instance.LocalPlayerIsDriver || !WheelchairType.Is(__instance)) return;
             if (!_input.TryGetValue(Ids.Of(__instance), out var input) || input.y == 0) return;
@@ -453,7 +457,7 @@ internal static class Push
             if (Mathf.Abs(GameInput.MotionAxis.x) > 0.001f) return;
             // Eases towards full lock on the pusher's side at steerRate per second, e.g. steer -1
             // aims at -ActualMaxSteeringAngle.
-            __instance.CurrentSteerAngle = Mathf.MoveTowards(__instance.CurrentSteerAngle,
+            __instance.CurrentSteerAngle = Mathf.MoveTowards(__state,
                 input.y * __instance.ActualMaxSteeringAngle, __instance.steerRate * Time.deltaTime);
         }
     }
