@@ -150,7 +150,7 @@ public class PushTests
         // Interact reaching the trigger anyway (the seat emptied after the hover) asks nobody.
         Object.FindObjectsOfType<InteractableObject>().First(io => io.name == "RollinPushTrigger").StartInteract();
         Assert.True(World.Logged("[Push] Push pressed on an empty wheelchair, ignored."));
-        Assert.False(World.Logged("asking the host"));
+        Assert.False(World.Logged("[Push] Push on net"));
         Assert.False(World.Logged("pushes net"));
     }
 
@@ -187,8 +187,8 @@ public class PushTests
         World.Frames(1);
         PressPush();
         Object.Destroy(lv.gameObject);
-        World.Frames(1);
-        Assert.True(World.Logged($"(vehicle gone)."));
+        World.Frames(2);
+        Assert.True(World.Logged($"[Push] host: pusher {Net(Player.Local)} lets go of net {n} (vehicle gone)."));
         Assert.True(CanMove);
 
         // The local player drives a chair and the remote player pushes it, then leaves the game.
@@ -203,7 +203,7 @@ public class PushTests
         Wire.Deliver($"SendQuestState Inactive ROLL|req.push|{mine}|{other}|1");
         Assert.True(World.Logged($"[Push] player {other} pushes net {mine}."));
         Object.Destroy(remote.gameObject);
-        World.Frames(1);
+        World.Frames(2);
         Assert.True(World.Logged($"[Push] host: pusher {other} lets go of net {mine} (pusher left)."));
         Assert.Contains($"ReceiveQuestState Inactive ROLL|push|{mine}|-1", Wire.Sent);
     }
