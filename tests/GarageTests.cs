@@ -59,7 +59,7 @@ public class GarageTests
 
         Assert.Equal("[Rollin] [Garage] saved the tuning of 1 wheelchair(s), 1 parking spot(s), 1 filled box(es), to " + TuningFile + ".",
             World.Line("[Garage] saved the tuning"));
-        Assert.Contains(Garage.FileName, SaveManager.Instance.ApprovedBaseLevelPaths.ToArray());
+        Assert.True(SaveManager.Instance.ApprovedBaseLevelPaths.Contains(Garage.FileName));
         string[] lines = File.ReadAllLines(TuningFile);
         Assert.Equal(3, lines.Length);
         Assert.Equal(Prop + "|paint=FF3EA5,metallic;part.spoiler=rollin_wing", lines[0]);
@@ -81,11 +81,13 @@ public class GarageTests
         Assert.Matches(@"\[Garage\] prop Wheelchair#1 is net \d+ again with 2/2 tuning key\(s\)\.", World.Line("again with"));
         Assert.Equal("rollin_wing", ChassisApi.GetTuning(back, "part.spoiler"));
         Assert.Equal("FF3EA5,metallic", ChassisApi.GetTuning(back, "paint"));
+        Assert.True(World.Logged("[Garage] prop " + Prop + ": its box contents go back into net "));
+        Assert.True(World.Logged(": 1 item(s) back in the Moving Box."));
         Assert.Equal(1, back.Storage.ItemCount);
         Assert.Equal("gasoline", back.Storage.ItemSlots[0].ItemInstance.ID);
         // Still a vehicle after the empty grace; its prop stays hidden.
         Assert.True(World.Logged("is empty and tuned - it stays parked as a vehicle (prop " + Prop + ")"));
-        Transform prop = GameObject.Find("Wheelchair").transform;
+        Transform prop = UnityEngine.Object.FindObjectsOfType<Rigidbody>().First(r => r.name == "Wheelchair" && r.GetComponentInParent<LandVehicle>() == null).transform;
         Assert.All(prop.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
     }
 
