@@ -10,6 +10,7 @@
 //   axis X Y            movement stick (x strafe, y forward); Y is also the drive axis
 //   look NAME           aim the camera at the object named NAME (and hover its interactable)
 //   use                 interact with what is aimed at
+//   put ITEM            put one ITEM (an item id, e.g. gasoline) into the storage the player has open
 //   exit                leave the vehicle
 //   remote enter [N] | remote exit   the remote player takes (vehicle N's) seat or leaves it
 //   speed KMH           the speed of the vehicle driven
@@ -28,6 +29,9 @@ using System.IO;
 using Chassis.Api;
 using Il2CppFishNet;
 using Il2CppScheduleOne;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Storage;
 using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
@@ -85,6 +89,11 @@ internal static class Program
                 break;
             case "look": Console.WriteLine("aiming at " + (GameWorld.LookAt(rest) ?? "nothing")); break;
             case "use": GameWorld.Use(); break;
+            case "put":
+                foreach (StorageEntity s in UnityEngine.Object.FindObjectsOfType<StorageEntity>())
+                    if (s.CurrentAccessor == Player.Local && s.InsertItem(new ItemInstance(rest, 1)))
+                        Console.WriteLine($"put {rest} into {s.StorageEntityName} ({s.ItemCount} item(s)).");
+                break;
             case "exit": GameWorld.Exit(); break;
             case "remote":
                 if (a[0] == "enter") GameWorld.RemoteEnter(a.Length > 1 ? int.Parse(a[1]) : -1);
