@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace WelteNia.Localization;
 
@@ -10,9 +9,6 @@ namespace WelteNia.Localization;
 /// </summary>
 internal static class L10n
 {
-    // Source text -> text in the current language. Empty until a language table is loaded.
-    private static readonly Dictionary<string, string> _current = new();
-
     /// <summary>Marks a text for translation and returns it unchanged.</summary>
     internal static string N(string text) => text;
 
@@ -23,10 +19,8 @@ internal static class L10n
     /// </summary>
     internal static string T(string text, params object[] args)
     {
-        if (string.IsNullOrEmpty(text)) return text;
-        string shown = _current.TryGetValue(text, out string tr) ? tr : text;
-        if (args == null || args.Length == 0) return shown;
-        try { return string.Format(shown, args); }
-        catch (FormatException) { return shown; }
+        if (string.IsNullOrEmpty(text) || args == null || args.Length == 0) return text;
+        try { return string.Format(text, args); }
+        catch (FormatException) { return text; }
     }
 }
