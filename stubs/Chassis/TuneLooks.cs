@@ -308,11 +308,8 @@ namespace Chassis.Api
             return new Vector3(v[0], v[1], v[2]);
         }
 
+        // Profiles are only read, never written.
         public override void Write(Utf8JsonWriter writer, Vector3 value, JsonSerializerOptions options)
-        {
-            writer.WriteStartArray();
-            writer.WriteNumberValue(value.x); writer.WriteNumberValue(value.y); writer.WriteNumberValue(value.z);
-            writer.WriteEndArray();
-        }
+            => throw new NotSupportedException();
     }
 }

@@ -58,7 +58,7 @@ namespace Il2CppFishNet.Managing.Server
         /// copy of a registered prefab is also sent to the clients; anything else (a scene object that every
         /// machine builds itself, or a spawn on a client) stays local.
         /// </summary>
-        public void Spawn(GameObject go, NetworkConnection ownerConnection = null, Scene scene = default)
+        public void Spawn(GameObject go, NetworkConnection ownerConnection, Scene scene)
         {
             NetworkObject nob = go != null ? go.GetComponent<NetworkObject>() : null;
             if (nob == null)
@@ -106,9 +106,6 @@ namespace Il2CppFishNet
 
         /// <summary>True on the host (server and client at once), false on a pure client.</summary>
         public static bool IsServer => Wire.IsHost;
-
-        /// <summary>Every machine here is a client, the host included.</summary>
-        public static bool IsClient => true;
 
         public static NetworkManager NetworkManager => Manager;
         public static ServerManager ServerManager => Server;

@@ -5,12 +5,8 @@ using UnityEngine;
 
 namespace Il2CppFishNet.Object
 {
-    /// <summary>How a despawned object goes away; the stand-in always destroys it.</summary>
-    public enum DespawnType : byte
-    {
-        Destroy = 0,
-        Pool = 1,
-    }
+    /// <summary>How a despawned object goes away; the stand-in always destroys it (no value is ever given).</summary>
+    public enum DespawnType : byte { }
 
     /// <summary>The network identity of a GameObject: its ObjectId once spawned, its prefab index once registered.</summary>
     public class NetworkObject : MonoBehaviour

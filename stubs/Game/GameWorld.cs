@@ -139,7 +139,7 @@ namespace Il2CppScheduleOne
             stored.SetActive(false);
             StoredItem model = stored.AddComponent<StoredItem>();
             Draw(Node("jerry can", stored.transform, Vector3.zero), Box("SM_JerryCan", new Vector3(0f, 0.17f, 0f), new Vector3(0.16f, 0.34f, 0.26f)), Mat("JerryCan_Red", 0.7f, 0.05f, 0.05f));
-            return new StorableItemDefinition { name = "Gasoline", ID = "gasoline", Name = "Gasoline", StoredItem = model };
+            return new StorableItemDefinition { name = "Gasoline", ID = "gasoline", StoredItem = model };
         }
 
         // The umbrella model, a Resources asset (made once; assets outlive scenes).
@@ -171,8 +171,6 @@ namespace Il2CppScheduleOne
             Transform hips = Node("Hips", av, new Vector3(0f, 1f, 0f));
             Transform spine = Node("Spine", hips, new Vector3(0f, 0.3f, 0f));
             Transform head = Node("Head", spine, new Vector3(0f, 0.35f, 0f));
-            anim.SetBoneTransform(HumanBodyBones.Hips, hips);
-            anim.SetBoneTransform(HumanBodyBones.Spine, spine);
             anim.SetBoneTransform(HumanBodyBones.Head, head);
             Draw(Node("Body", av, Vector3.zero), Box("SM_Avatar_Body", new Vector3(0f, 0.85f, 0f), new Vector3(0.5f, 1.7f, 0.3f)), Mat("Skin", 0.8f, 0.6f, 0.5f));
             Draw(Node("Hair", head, new Vector3(0f, 0.12f, 0f)), Box("SM_Avatar_Hair", Vector3.zero, new Vector3(0.2f, 0.08f, 0.22f)), Mat("Hair", 0.3f, 0.2f, 0.1f));
@@ -351,7 +349,7 @@ namespace Il2CppScheduleOne
         private static Mesh Box(string name, Vector3 center, Vector3 size) => new Mesh { name = name, bounds = new Bounds(center, size) };
 
         private static void SubMesh(Mesh mesh, int index, Vector3 center, Vector3 size) =>
-            mesh.SetSubMesh(index, new SubMeshDescriptor(0, 0) { bounds = new Bounds(center, size) });
+            mesh.SetSubMesh(index, new SubMeshDescriptor { bounds = new Bounds(center, size) });
 
         private static Material Mat(string name, float r, float g, float b)
         {

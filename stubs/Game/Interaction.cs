@@ -11,7 +11,7 @@ namespace Il2CppScheduleOne.Interaction
 {
     public class InteractableObject : MonoBehaviour
     {
-        public enum EInteractableState { Default, Invalid, Disabled, Label }
+        public enum EInteractableState { Default, Invalid, Disabled }
 
         public string Message = "Interact";
         public EInteractableState State = EInteractableState.Default;

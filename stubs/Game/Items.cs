@@ -18,7 +18,6 @@ namespace Il2CppScheduleOne.ItemFramework
         public string ID;
         public int Quantity = 1;
 
-        public ItemInstance() { }
         public ItemInstance(string id, int quantity) { ID = id; Quantity = quantity; }
     }
 
@@ -31,7 +30,6 @@ namespace Il2CppScheduleOne.ItemFramework
     public class ItemDefinition : ScriptableObject
     {
         public string ID = "";
-        public string Name = "";
     }
 
     public class StorableItemDefinition : ItemDefinition
@@ -131,9 +129,6 @@ namespace Il2CppScheduleOne.Storage
 
         /// <summary>Opens the storage for the local player.</summary>
         public void Open() => CurrentAccessor = Player.Local;
-
-        /// <summary>Stand-in: whoever has it open closes it.</summary>
-        public void Close() => CurrentAccessor = null;
 
         /// <summary>Stand-in: puts the item into the first empty slot; false when full.</summary>
         public bool InsertItem(ItemInstance item)

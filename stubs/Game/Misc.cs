@@ -59,9 +59,3 @@ namespace Il2CppScheduleOne.Money
     /// <summary>Stand-in: only here so that the namespace exists.</summary>
     public class MoneyManager : MonoBehaviour { }
 }
-
-namespace Il2CppScheduleOne.ObjectScripts
-{
-    /// <summary>Stand-in: only here so that the namespace exists.</summary>
-    public abstract class ObjectScriptsPlaceholder { }
-}

@@ -26,7 +26,6 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class NetworkSingleton<T> : NetworkBehaviour where T : NetworkSingleton<T>
     {
         public static T Instance { get; protected set; }
-        public static bool InstanceExists => Instance != null;
 
         public virtual void Awake() { Instance = (T)this; }
         public virtual void OnDestroy() { if (ReferenceEquals(Instance, this)) Instance = null; }

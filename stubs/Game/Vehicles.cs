@@ -101,8 +101,6 @@ namespace Il2CppScheduleOne.Vehicles
                 UpdateThrottle();
                 ApplyThrottle();
                 UpdateSteerAngle();
-                if (steerWheels != null)
-                    foreach (WheelCollider w in steerWheels) if (w != null) w.steerAngle = CurrentSteerAngle;
             }
             Rigidbody body = GetComponent<Rigidbody>();
             if (Speed_Kmh != 0f && (body == null || !body.isKinematic))
@@ -137,8 +135,6 @@ namespace Il2CppScheduleOne.Vehicles
                 : currentThrottle * motorTorque.Evaluate(speed) * diffGearing / 2f;
             if (driveWheels != null)
                 foreach (WheelCollider w in driveWheels) if (w != null) w.motorTorque = torque;
-            if (handbrakeWheels != null)
-                foreach (WheelCollider w in handbrakeWheels) if (w != null) w.brakeTorque = HandbrakeApplied ? handBrakeForce : 0f;
         }
 
         /// <summary>CurrentSteerAngle toward stick x ActualMaxSteeringAngle at steerRate degrees a second.</summary>

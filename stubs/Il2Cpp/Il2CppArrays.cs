@@ -1,6 +1,6 @@
 // Stand-in for Il2CppInterop's array wrappers (the interop runtime is not available here).
-// A plain managed array inside; converts to and from T[] like the real ones. (Il2CppStructArray
-// is not needed: the engine stand-ins take plain float[].)
+// A plain managed array inside. (Il2CppStructArray is not needed: the engine stand-ins take plain
+// float[].)
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,14 +31,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-
-        public static implicit operator T[](Il2CppArrayBase<T> a) => (T[])a?._items.Clone();
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
         public Il2CppReferenceArray(T[] arr) : base((T[])arr?.Clone()) { }
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
     }
 }

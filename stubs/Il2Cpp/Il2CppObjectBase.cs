@@ -5,12 +5,6 @@ using System;
 using System.Reflection;
 using System.Threading;
 
-namespace Il2CppInterop.Runtime
-{
-    /// <summary>Stand-in: only here so that the namespace exists.</summary>
-    public static class IL2CPP { }
-}
-
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     /// <summary>

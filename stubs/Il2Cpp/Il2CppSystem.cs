@@ -1,8 +1,6 @@
 // Stand-in for the Il2Cpp corlib proxies (Il2CppSystem.*) that the interop layer generates
 // (the interop runtime is not available here). Plain managed holders.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppSystem
@@ -28,21 +26,13 @@ namespace Il2CppSystem
     /// <summary>Il2Cpp's Nullable (a boxed class there); new Nullable&lt;T&gt;() has no value.</summary>
     public class Nullable<T> : Object where T : struct
     {
-        private readonly T _value;
-        private readonly bool _has;
-
-        public Nullable() { }
-        public Nullable(T value) { _value = value; _has = true; }
-
-        public bool HasValue => _has;
-        public T Value => _has ? _value : throw new InvalidOperationException("Nullable object must have a value.");
     }
 }
 
 namespace Il2CppSystem.Collections.Generic
 {
     /// <summary>Il2Cpp's List&lt;T&gt;: a managed list inside.</summary>
-    public class List<T> : Il2CppSystem.Object, IEnumerable<T>, ICopyWith
+    public class List<T> : Il2CppSystem.Object, ICopyWith
     {
         internal System.Collections.Generic.List<T> _items = new System.Collections.Generic.List<T>();
 
@@ -50,17 +40,11 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
         public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
 
         object ICopyWith.CopyWith(Func<object, object> copyItem)
         {
@@ -70,8 +54,5 @@ namespace Il2CppSystem.Collections.Generic
             foreach (T item in _items) c._items.Add((T)copyItem(item));
             return c;
         }
-
-        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -11,15 +11,13 @@ namespace MelonLoader
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
 
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
             Version = version;
             Author = author;
-            DownloadLink = downloadLink;
         }
     }
 

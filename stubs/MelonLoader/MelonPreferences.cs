@@ -17,7 +17,7 @@ namespace MelonLoader
             new Dictionary<string, MelonPreferences_Category>();
 
         /// <summary>A known identifier gives the existing category.</summary>
-        public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
+        public static MelonPreferences_Category CreateCategory(string identifier, string display_name)
         {
             if (!Categories.TryGetValue(identifier, out MelonPreferences_Category category))
                 Categories[identifier] = category = new MelonPreferences_Category(identifier);
@@ -68,8 +68,8 @@ namespace MelonLoader
         internal MelonPreferences_Category(string identifier) => Identifier = identifier;
 
         /// <summary>The entry's value is the file's when MelonPreferences.cfg sets it, else the default.</summary>
-        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
-            string description = null)
+        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name,
+            string description)
         {
             if (!(_entries.TryGetValue(identifier, out object known) && known is MelonPreferences_Entry<T> entry))
                 _entries[identifier] = entry = new MelonPreferences_Entry<T>();
@@ -87,11 +87,7 @@ namespace MelonLoader
 namespace MelonLoader.Preferences
 {
     /// <summary>Checks values of an entry (nothing here uses one; the namespace must exist).</summary>
-    public abstract class ValueValidator
-    {
-        public abstract bool IsValid(object value);
-        public abstract object EnsureValid(object value);
-    }
+    public abstract class ValueValidator { }
 }
 
 namespace MelonLoader.Utils

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Cylinder = 2, Cube = 3 }
 
     public sealed class GameObject : Object
     {
@@ -99,14 +99,6 @@ namespace UnityEngine
             foreach (Component c in _components)
                 if (!c._destroyed && c is T t) return t;
             return default;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var found = new List<T>();
-            foreach (Component c in _components)
-                if (!c._destroyed && c is T t) found.Add(t);
-            return found.ToArray();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive)

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Input and KeyCode (the engine is not available here). Stand-in only:
-// the host sets the key and axis state with Press / Hold / Release / SetAxis; the state is read
-// in the frames that follow.
+// the host sets the key state with Press / Hold / Release; the state is read in the frames that
+// follow.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -25,7 +25,6 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();      // pressed this frame
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> PressOnly = new HashSet<KeyCode>(); // let go after one frame
-        private static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
 
         /// <summary>True while the key is held (or in the frame of a Press).</summary>
         public static bool GetKey(KeyCode key) => Held.Contains(key);
@@ -35,8 +34,6 @@ namespace UnityEngine
 
         /// <summary>Mouse button 0 left, 1 right, 2 middle: true while held.</summary>
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
-
-        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
 
         /// <summary>Stand-in only: the key is down and held during the next frame only.</summary>
         public static void Press(KeyCode k)
@@ -59,9 +56,6 @@ namespace UnityEngine
             Held.Remove(k);
             PressOnly.Remove(k);
         }
-
-        /// <summary>Stand-in only: the axis reads value until set again.</summary>
-        public static void SetAxis(string name, float value) => Axes[name] = value;
 
         // End of a frame: the edges are over, pressed keys are let go.
         internal static void EndFrame()

@@ -9,15 +9,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61,
     }
 
     public class Object : Il2CppSystem.Object
@@ -30,9 +22,6 @@ namespace UnityEngine
         private string _name = "";
 
         public Object() { All.Add(this); }
-
-        /// <summary>A wrapper of an existing native object (same Pointer); not a new object.</summary>
-        public Object(IntPtr pointer) : base(pointer) { }
 
         public virtual string name
         {
@@ -60,14 +49,14 @@ namespace UnityEngine
         public override int GetHashCode() => Pointer.GetHashCode();
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        /// <summary>Copies original (a whole hierarchy for a GameObject or Component) under parent;
-        /// instantiateInWorldSpace keeps the original's world pose, else its local values.</summary>
+        /// <summary>Copies original's whole hierarchy (original is a GameObject or Component) under parent,
+        /// keeping its local values (every caller passes instantiateInWorldSpace = false).</summary>
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-            => (T)Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+            => (T)Cloner.Clone(original, parent, null, null);
 
         /// <summary>Copies original as a scene root placed at position and rotation.</summary>
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)Cloner.Clone(original, null, false, position, rotation);
+            => (T)Cloner.Clone(original, null, position, rotation);
 
         /// <summary>Destroys obj at the end of the current frame.</summary>
         public static void Destroy(Object obj)
@@ -87,14 +76,6 @@ namespace UnityEngine
                 c.gameObject?._components.Remove(c);
             }
             obj.MarkDestroyed();
-        }
-
-        // A copy made without its constructor becomes a new object (Instantiate).
-        internal void Register()
-        {
-            AssignNewPointer();
-            _destroyed = false;
-            All.Add(this);
         }
 
         internal void MarkDestroyed()

@@ -23,13 +23,7 @@ namespace UnityEngine
             return go;
         }
 
-        // Cube 1 unit a side; Cylinder and Capsule 2 units tall along +Y with a diameter of 1.
-        private static Vector3 Size(PrimitiveType type) => type switch
-        {
-            PrimitiveType.Cylinder or PrimitiveType.Capsule => new Vector3(1f, 2f, 1f),
-            PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
-            PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
-            _ => Vector3.one,
-        };
+        // Cube 1 unit a side; Cylinder 2 units tall along +Y with a diameter of 1.
+        private static Vector3 Size(PrimitiveType type) => type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
     }
 }

@@ -6,23 +6,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct Scene
     {
-        internal Scene(int handle, string name, int buildIndex, bool loaded)
+        internal Scene(string name, int buildIndex)
         {
-            this.handle = handle;
             this.name = name;
             this.buildIndex = buildIndex;
-            isLoaded = loaded;
         }
 
-        public int handle { get; }
         public string name { get; }
         public int buildIndex { get; }
-        public bool isLoaded { get; }
-        public bool IsValid() => handle != 0;
     }
 
     public static class SceneManager
@@ -59,7 +54,7 @@ namespace UnityEngine.SceneManagement
             Scenes.Add(s);
             ActiveHandle = s.Handle;
             if (Content.TryGetValue(sceneName, out Action build)) build?.Invoke();
-            sceneLoaded?.Invoke(ToScene(s, true), LoadSceneMode.Single);
+            sceneLoaded?.Invoke(ToScene(s), LoadSceneMode.Single);
         }
 
         /// <summary>Stand-in only: destroys every object of the scene not marked DontDestroyOnLoad,
@@ -72,24 +67,9 @@ namespace UnityEngine.SceneManagement
             foreach (Transform root in Transform.Roots.ToArray())
                 if (!root._destroyed && root._go._sceneHandle == s.Handle) root._go.DestroyTree();
             if (ActiveHandle == s.Handle) ActiveHandle = Scenes.Count > 0 ? Scenes[Scenes.Count - 1].Handle : BootHandle;
-            sceneUnloaded?.Invoke(ToScene(s, false));
+            sceneUnloaded?.Invoke(ToScene(s));
         }
 
-        /// <summary>The scene new objects go to (stand-in use).</summary>
-        internal static Scene GetActiveScene()
-        {
-            Loaded s = Scenes.Find(l => l.Handle == ActiveHandle);
-            return s == null ? new Scene(BootHandle, "", -1, true) : ToScene(s, true);
-        }
-
-        /// <summary>The name of the scene a GameObject belongs to ("DontDestroyOnLoad" for those kept).</summary>
-        internal static string SceneNameOf(GameObject go)
-        {
-            int h = go.SceneHandle;
-            if (h == DontDestroyHandle) return "DontDestroyOnLoad";
-            return Scenes.Find(l => l.Handle == h)?.Name ?? "";
-        }
-
-        private static Scene ToScene(Loaded s, bool loaded) => new Scene(s.Handle, s.Name, s.BuildIndex, loaded);
+        private static Scene ToScene(Loaded s) => new Scene(s.Name, s.BuildIndex);
     }
 }

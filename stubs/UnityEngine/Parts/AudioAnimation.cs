@@ -5,12 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HumanBodyBones
-    {
-        Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4, LeftFoot = 5, RightFoot = 6,
-        Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftShoulder = 11, RightShoulder = 12, LeftUpperArm = 13,
-        RightUpperArm = 14, LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, LastBone = 55
-    }
+    public enum HumanBodyBones { Head = 10, LastBone = 55 }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
@@ -18,10 +13,7 @@ namespace UnityEngine
 
     public class AudioSource : AudioBehaviour
     {
-        public AudioClip clip { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool loop { get; set; }
-        public float volume { get; set; } = 1f;
         [NonSerialized] private bool _playing;
 
         public bool isPlaying => _playing && enabled && gameObject.activeInHierarchy;
@@ -51,14 +43,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length && start + i < _data.Length; i++) _data[start + i] = data[i];
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = start + i < _data.Length ? _data[start + i] : 0f;
-            return true;
-        }
     }
 
     public class Animator : Behaviour
@@ -85,37 +69,15 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-        }
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
 
         public float time { get; set; }
         public float value { get; set; }
-        public float inTangent { get; set; }
-        public float outTangent { get; set; }
     }
 
     public class AnimationCurve
     {
         private List<Keyframe> _keys = new List<Keyframe>();
-
-        public AnimationCurve() { }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        public Keyframe[] keys
-        {
-            get => _keys.ToArray();
-            set
-            {
-                _keys = new List<Keyframe>(value ?? new Keyframe[0]);
-                _keys.Sort((a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length => _keys.Count;
-        public Keyframe this[int index] => _keys[index];
 
         // Returns the new key's index, or -1 when a key already sits at that time.
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
@@ -127,15 +89,6 @@ namespace UnityEngine
             _keys.Insert(i, key);
             return i;
         }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            _keys.RemoveAt(index);
-            int i = AddKey(key);
-            return i >= 0 ? i : index;
-        }
-
-        public void RemoveKey(int index) => _keys.RemoveAt(index);
 
         // Straight lines between keys; the end keys' values outside their range.
         public float Evaluate(float time)
@@ -174,34 +127,20 @@ namespace UnityEngine
             }
         }
 
-        public void Play() => Play(true);
+        // Every caller passes withChildren = true: this system and those below it.
         public void Play(bool withChildren)
         {
-            foreach (ParticleSystem ps in Systems(withChildren)) { ps._playing = true; ps._emitting = true; }
+            foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true)) { ps._playing = true; ps._emitting = true; }
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            foreach (ParticleSystem ps in Systems(withChildren))
+            foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true))
             {
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps._playing = false;
                 else if (ps.isEmitting) ps._stoppedAt = Time.time;
                 ps._emitting = false;
             }
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            foreach (ParticleSystem ps in Systems(withChildren)) if (!ps._emitting) ps._playing = false;
-        }
-
-        private IEnumerable<ParticleSystem> Systems(bool withChildren)
-        {
-            if (!withChildren) return new[] { this };
-            var list = new List<ParticleSystem>();
-            foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true)) list.Add(ps);
-            return list;
         }
     }
 }

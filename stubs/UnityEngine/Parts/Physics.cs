@@ -6,16 +6,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public struct RaycastHit
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider == null ? null : collider.transform;
-        public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
     }
 
     public class Collider : Component
@@ -79,7 +76,6 @@ namespace UnityEngine
             Vector3 lo = center - size * 0.5f, hi = center + size * 0.5f;
             float tNear = float.NegativeInfinity, tFar = float.PositiveInfinity;
             int axis = -1;
-            float sign = 0f;
             for (int i = 0; i < 3; i++)
             {
                 float oi = i == 0 ? o.x : i == 1 ? o.y : o.z, di = i == 0 ? d.x : i == 1 ? d.y : d.z;
@@ -90,31 +86,21 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (li - oi) / di, t2 = (hiI - oi) / di;
-                float s1 = -1f;
-                if (t1 > t2) { (t1, t2) = (t2, t1); s1 = 1f; }
-                if (t1 > tNear) { tNear = t1; axis = i; sign = s1; }
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > tNear) { tNear = t1; axis = i; }
                 if (t2 < tFar) tFar = t2;
                 if (tNear > tFar) return false;
             }
             // A ray that starts inside the box does not hit it (as in Unity).
             if (axis < 0 || tNear < 0f || tNear > maxDistance) return false;
-            Vector3 n = axis == 0 ? new Vector3(sign / s.x, 0, 0) : axis == 1 ? new Vector3(0, sign / s.y, 0) : new Vector3(0, 0, sign / s.z);
             hit.collider = this;
             hit.distance = tNear;
             hit.point = origin + direction * tNear;
-            hit.normal = (t.rotation * n).normalized;
             return true;
         }
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        // 0 = X, 1 = Y, 2 = Z.
-        public int direction { get; set; } = 1;
-    }
+    public class CapsuleCollider : Collider { }
 
     public class WheelCollider : Collider
     {
@@ -126,15 +112,11 @@ namespace UnityEngine
         public JointSpring suspensionSpring { get; set; } = new JointSpring { spring = 35000f, damper = 4500f, targetPosition = 0.5f };
         public float forceAppPointDistance { get; set; }
         public float motorTorque { get; set; }
-        public float brakeTorque { get; set; }
-        public float steerAngle { get; set; }
     }
 
     public class CharacterController : Collider
     {
         public float height { get; set; } = 2f;
-        public float radius { get; set; } = 0.5f;
-        public Vector3 center { get; set; } = Vector3.zero;
     }
 
     public class Rigidbody : Component
@@ -149,52 +131,26 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
 
         // Without a simulation the body's pose is its transform's.
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 position { set => transform.position = value; }
+        public Quaternion rotation { set => transform.rotation = value; }
     }
 
     public static class Physics
     {
-        public static bool queriesHitTriggers = true;
-
         // Every hit along the ray, in no particular order.
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = new List<RaycastHit>();
             foreach (BoxCollider c in Object.FindObjectsOfType<BoxCollider>())
             {
                 if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && (queryTriggerInteraction == QueryTriggerInteraction.Ignore
-                    || (queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers))) continue;
+                if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 var hit = default(RaycastHit);
                 if (c.Hit(origin, direction, maxDistance, ref hit)) hits.Add(hit);
             }
             return hits.ToArray();
         }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = ~0,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        // The nearest hit.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            bool found = false;
-            foreach (var h in RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
-                if (!found || h.distance < hitInfo.distance) { hitInfo = h; found = true; }
-            return found;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
     }
 }

@@ -7,14 +7,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 
     public struct SubMeshDescriptor
     {
-        public SubMeshDescriptor(int indexStart, int indexCount) { this.indexStart = indexStart; this.indexCount = indexCount; bounds = default; }
-
-        public int indexStart { get; set; }
-        public int indexCount { get; set; }
         // In mesh space.
         public Bounds bounds { get; set; }
     }
@@ -22,8 +18,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public class Renderer : Component
     {
@@ -54,32 +50,6 @@ namespace UnityEngine
                 if (_materials.Length == 0) _materials = new Material[1];
                 _materials[0] = value;
             }
-        }
-
-        // Like Unity, reading material gives this renderer its own copy of slot 0 first.
-        public Material material
-        {
-            get
-            {
-                Material m = sharedMaterial;
-                if (m == null || m.OwnedBy == Pointer) return m;
-                var copy = new Material(m) { name = m.name + " (Instance)", OwnedBy = Pointer };
-                sharedMaterial = copy;
-                return copy;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Il2CppReferenceArray<Material> materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++)
-                    if (_materials[i] != null && _materials[i].OwnedBy != Pointer)
-                        _materials[i] = new Material(_materials[i]) { name = _materials[i].name + " (Instance)", OwnedBy = Pointer };
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
         }
 
         // World-space axis-aligned box around the mesh's bounds; a point at the transform without a mesh.
@@ -117,8 +87,6 @@ namespace UnityEngine
     {
         // Shared, not copied: two filters given the same mesh draw the same mesh.
         public Mesh sharedMesh { get; set; }
-        // The stand-in does not make per-filter copies of meshes.
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     // Meshes are built by code: new Mesh { name = .., bounds = .. }, subMeshCount, SetSubMesh.
@@ -145,20 +113,8 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
-        // The renderer whose instance this is (Renderer.material), 0 for a shared material.
-        internal System.IntPtr OwnedBy;
 
         public Material(Shader shader) { this.shader = shader; }
-
-        public Material(Material source)
-        {
-            name = source.name;
-            shader = source.shader;
-            foreach (var kv in source._colors) _colors[kv.Key] = kv.Value;
-            foreach (var kv in source._floats) _floats[kv.Key] = kv.Value;
-            _keywords.UnionWith(source._keywords);
-        }
 
         public Shader shader { get; set; }
 
@@ -173,10 +129,6 @@ namespace UnityEngine
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : default;
         public void SetFloat(string name, float value) => _floats[name] = value;
         public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
-        public bool HasProperty(string name) => _colors.ContainsKey(name) || _floats.ContainsKey(name);
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Shader : Object
@@ -202,8 +154,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-
         // The first enabled camera active in the hierarchy tagged "MainCamera", else the first enabled active one.
         public static Camera main
         {

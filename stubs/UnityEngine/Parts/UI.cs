@@ -28,7 +28,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -48,14 +48,10 @@ namespace UnityEngine.Events
         public static implicit operator UnityAction(Action action) => action == null ? null : new UnityAction(action);
 
         public void Invoke() => _action();
-
-        internal bool Wraps(UnityAction other) => other != null && Equals(_action, other._action);
     }
 
-    public abstract class UnityEventBase
-    {
-        public abstract void RemoveAllListeners();
-    }
+    // Object.Instantiate gives a field of this type a fresh empty event.
+    public abstract class UnityEventBase { }
 
     public class UnityEvent : UnityEventBase
     {
@@ -68,10 +64,6 @@ namespace UnityEngine.Events
             if (call != null) _listeners.Add(call);
         }
 
-        public void RemoveListener(UnityAction call) => _listeners.RemoveAll(l => l == call || l.Wraps(call));
-
-        public override void RemoveAllListeners() => _listeners.Clear();
-
         // Listeners run in the order they were added; one added during the call runs next time.
         public void Invoke()
         {
@@ -82,7 +74,7 @@ namespace UnityEngine.Events
 
 namespace Il2CppTMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514 }
+    public enum TextAlignmentOptions { TopLeft = 257 }
 
     public class TMP_Asset : UnityEngine.ScriptableObject { }
 
