@@ -57,6 +57,8 @@ public class StartTests
     {
         World.Fresh();
         World.Frames(30);
+        World.Fresh();
+        World.Frames(30);
         Assert.False(World.Logged("[Error]"));
         Assert.True(World.Logged("[Wheelchair] already spawnable at index 0."));
         Assert.True(World.Logged("[Swap] 2 wheelchair prop(s) got a Sit trigger, 2 known."));

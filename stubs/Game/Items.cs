@@ -130,6 +130,12 @@ namespace Il2CppScheduleOne.Storage
         /// <summary>Opens the storage for the local player.</summary>
         public void Open() => CurrentAccessor = Player.Local;
 
+        // The player closes the storage screen with the game's Escape button.
+        private void Update()
+        {
+            if (CurrentAccessor != null && CurrentAccessor == Player.Local && GameInput.GetButtonDown(GameInput.ButtonCode.Escape)) CurrentAccessor = null;
+        }
+
         /// <summary>Stand-in: puts the item into the first empty slot; false when full.</summary>
         public bool InsertItem(ItemInstance item)
         {
