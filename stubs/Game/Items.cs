@@ -133,7 +133,7 @@ namespace Il2CppScheduleOne.Storage
         // The player closes the storage screen with the game's Escape button.
         private void Update()
         {
-            if (CurrentAccessor != null && CurrentAccessor == Player.Local && GameInput.GetButtonDown(GameInput.ButtonCode.Escape)) CurrentAccessor = null;
+            if (CurrentAccessor == Player.Local && GameInput.GetButtonDown(GameInput.ButtonCode.Escape)) CurrentAccessor = null;
         }
 
         /// <summary>Stand-in: puts the item into the first empty slot; false when full.</summary>
