@@ -144,6 +144,16 @@ public class GarageTests
         string[] lines = File.ReadAllLines(TuningFile);
         Assert.Contains(Prop + "|paint=FF3EA5,metallic;part.spoiler=rollin_wing", lines);
         Assert.Contains("Gone#9|horn=a=b", lines);
+
+        // Held by another program while the world loads, the file is read again before the next save
+        // rather than overwritten.
+        using (new FileStream(TuningFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Reload();
+            Assert.True(World.Logged("[Garage] could not read " + TuningFile + ", the wheelchairs stay stock"));
+        }
+        GameWorld.Save();
+        Assert.Contains(Prop + "|paint=FF3EA5,metallic;part.spoiler=rollin_wing", File.ReadAllLines(TuningFile));
     }
 
     [Fact]

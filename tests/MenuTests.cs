@@ -181,7 +181,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void ARefusedValueIsLoggedAndShownAsPendingForTwoSecondsOnly()
+    public void ARefusedValueIsLoggedAndNotShown()
     {
         World.Fresh();
         LandVehicle lv = Drive();
@@ -194,8 +194,6 @@ public class MenuTests
             Key(KeyCode.D);
             Assert.True(World.Logged("does not fit vehicle code 'rollin_wheelchair'"));
             Assert.True(World.Logged("[Menu] Spoiler -> Handle Wing was refused (reason above)."));
-            Assert.Contains("Handle Wing", ValueOf("Spoiler"));
-            World.Seconds(2.1f);
             Assert.Contains("Stock", ValueOf("Spoiler"));
             Assert.Null(ChassisApi.GetTuning(lv, "part.spoiler"));
         }

@@ -206,5 +206,9 @@ public class PushTests
         World.Frames(2);
         Assert.True(World.Logged($"[Push] host: pusher {other} lets go of net {mine} (pusher left)."));
         Assert.Contains($"ReceiveQuestState Inactive ROLL|push|{mine}|-1", Wire.Sent);
+        // Their input still on its way when the push was released is dropped, not relayed.
+        Wire.Deliver($"SendQuestState Inactive ROLL|req.pushin|{mine}|1|0");
+        Assert.DoesNotContain($"ReceiveQuestState Inactive ROLL|pushin|{mine}|1|0", Wire.Sent);
+        Assert.False(World.Logged($"[Push] pusher input on net {mine}"));
     }
 }

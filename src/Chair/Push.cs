@@ -186,6 +186,9 @@ internal static class Push
 
     internal static void HostInput(int vehicle, int forward, int steer)
     {
+        // Input that arrives after the push was released is dropped, or every machine would keep
+        // driving the chair with it.
+        if (!_pushers.ContainsKey(vehicle)) return;
         // The host clamps both axes, so a value outside -1..1 never reaches the postfixes.
         RollinNet.ToAll("pushin", new[]
         {

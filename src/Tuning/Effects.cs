@@ -230,8 +230,11 @@ internal static class Effects
         else if (oldHome != null)
         {
             // If a new hat replaced it or its seat left the chair, the old one goes back to its
-            // seat, keeping its world pose.
+            // seat, at the seat's pose and shown again.
             oldHat.SetParent(oldHome, true);
+            oldHat.localPosition = Models.HatSeat;
+            oldHat.localRotation = Quaternion.identity;
+            foreach (var r in oldHat.GetComponentsInChildren<Renderer>(true)) r.enabled = true;
             Core.Log.Msg($"[Effects] chair net {Ids.Of(s.Lv)}: hat part replaced or removed, the old hat is taken off.");
         }
         else

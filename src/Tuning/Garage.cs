@@ -334,6 +334,9 @@ namespace Rollin.Tuning
             }
             catch (Exception e)
             {
+                // Not marked loaded, so a later frame reads it again and no save overwrites it
+                // meanwhile.
+                _loadedFrom = null;
                 Core.Log.Error("[Garage] could not read " + path + ", the wheelchairs stay stock: " + e.Message);
             }
         }
@@ -348,6 +351,12 @@ namespace Rollin.Tuning
             }
             // Read the file first, so what it holds is in memory before it is rewritten.
             EnsureLoaded();
+            // A file that could not be read is left as it is, or the tuning it holds would be lost.
+            if (_loadedFrom != path)
+            {
+                Core.Log.Error("[Garage] " + path + " could not be read - it is not overwritten, this save keeps no wheelchair tuning.");
+                return;
+            }
             var sb = new StringBuilder();
             foreach (var kv in _byProp)
             {

@@ -90,7 +90,7 @@ internal static class Menu
 
         _lv = null;
 
-        _orbit = false;
+        ReleaseOrbit("reset");
 
         if (_canvas != null) _canvas.SetActive(false);
     }
@@ -288,6 +288,7 @@ internal static class Menu
 
         if (!Garage.Request(_lv, row.Key, option.Value, "menu"))
         {
+            _pending.Remove(row.Key);
             Core.Log.Warning($"[Menu] {row.Label} -> {option.Key} was refused (reason above).");
             return;
         }
