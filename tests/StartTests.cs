@@ -55,6 +55,7 @@ public class StartTests
     [Fact]
     public void ASceneChangeResetsTheWorldAndTheManagerWakesAgain()
     {
+        // A first world of the test's own, then the scene change to a second.
         World.Fresh();
         World.Frames(30);
         World.Fresh();
