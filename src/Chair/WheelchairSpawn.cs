@@ -40,8 +40,8 @@ internal static class WheelchairSpawn
         }
 
         // The prefab is inactive, so the copy is switched on before it is set up and spawned.
-        var copy = Object.Instantiate(((Component)prefab).gameObject, position, rotation);
-        ((Object)copy).name = "RollinWheelchair";
+        var copy = Object.Instantiate(prefab.gameObject, position, rotation);
+        copy.name = "RollinWheelchair";
         copy.SetActive(true);
 
         // Cargo is set up before the network spawn, so the storage exists when FishNet first
@@ -76,7 +76,7 @@ internal static class WheelchairSpawn
 
         // The net id is read before the despawn, while the object still exists.
         var net = Net.Ids.Of(lv);
-        Compat.Interop.Despawn(((Component)lv).gameObject);
+        Compat.Interop.Despawn(lv.gameObject);
         Core.Log.Msg("[Wheelchair] despawned net " + net + " (" + why + ").");
     }
 

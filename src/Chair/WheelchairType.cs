@@ -171,7 +171,7 @@ internal static class WheelchairType
             Object.DestroyImmediate(bin);
         }
 
-        ((Object)clone).name = "RollinWheelchair";
+        clone.name = "RollinWheelchair";
         // Kept well below the scene, out of sight.
         clone.transform.position = new Vector3(0f, -100f, 0f);
 
@@ -202,7 +202,7 @@ internal static class WheelchairType
     {
         foreach (Transform t in root.GetComponentsInChildren<Transform>(includeInactive: true))
         {
-            if (((Object)t).name == name)
+            if (t.name == name)
             {
                 return t;
             }
@@ -217,7 +217,7 @@ internal static class WheelchairType
     /// </summary>
     private static void Shrink(LandVehicle lv)
     {
-        Transform hull = ((Component)lv).transform;
+        Transform hull = lv.transform;
 
         lv.vehicleCode = Code;
         lv.vehicleName = Name;
@@ -228,14 +228,14 @@ internal static class WheelchairType
 
         // Found first, because the collider pass keeps the interactor's colliders on.
         Transform? interactor = Find(hull, "IntObj");
-        var bodyParts = ((Component)hull).GetComponentsInChildren<Renderer>(includeInactive: true);
+        var bodyParts = hull.GetComponentsInChildren<Renderer>(includeInactive: true);
         for (var i = 0; i < bodyParts.Length; i++)
         {
             bodyParts[i].enabled = false;
         }
 
         // Every collider but the wheels' and the interactor's is switched off.
-        Collider[] bodyColliders = ((Component)hull).GetComponentsInChildren<Collider>(includeInactive: true);
+        Collider[] bodyColliders = hull.GetComponentsInChildren<Collider>(includeInactive: true);
         for (var i = 0; i < bodyColliders.Length; i++)
         {
             if (Compat.Interop.As<WheelCollider>(bodyColliders[i]) != null)
@@ -245,36 +245,36 @@ internal static class WheelchairType
 
             // With no interactor, every non-wheel collider goes off.
             bool keep = interactor != null &&
-                ((Object)((Component)bodyColliders[i]).transform == (Object)interactor ||
-                 ((Component)bodyColliders[i]).transform.IsChildOf(interactor));
+                (bodyColliders[i].transform == interactor ||
+                 bodyColliders[i].transform.IsChildOf(interactor));
             bodyColliders[i].enabled = keep;
         }
 
-        Light[] lights = ((Component)hull).GetComponentsInChildren<Light>(includeInactive: true);
+        Light[] lights = hull.GetComponentsInChildren<Light>(includeInactive: true);
         for (var i = 0; i < lights.Length; i++)
         {
             lights[i].enabled = false;
         }
 
         // The donor's audio is silenced.
-        AudioSource[] sources = ((Component)hull).GetComponentsInChildren<AudioSource>(includeInactive: true);
+        AudioSource[] sources = hull.GetComponentsInChildren<AudioSource>(includeInactive: true);
         for (var i = 0; i < sources.Length; i++)
         {
-            ((Behaviour)sources[i]).enabled = false;
+            sources[i].enabled = false;
             sources[i].playOnAwake = false;
         }
 
         Il2CppScheduleOne.Storage.StorageEntityVisualizer[] visualizers =
-            ((Component)hull).GetComponentsInChildren<Il2CppScheduleOne.Storage.StorageEntityVisualizer>(includeInactive: true);
+            hull.GetComponentsInChildren<Il2CppScheduleOne.Storage.StorageEntityVisualizer>(includeInactive: true);
         for (var i = 0; i < visualizers.Length; i++)
         {
-            ((Behaviour)visualizers[i]).enabled = false;
+            visualizers[i].enabled = false;
         }
 
         // A box collider for the chair's body.
         GameObject body = new("RollinBody");
         body.transform.SetParent(hull, worldPositionStays: false);
-        body.layer = ((Component)hull).gameObject.layer;
+        body.layer = hull.gameObject.layer;
         BoxCollider body2 = body.AddComponent<BoxCollider>();
         body2.center = new Vector3(0f, 0.68f, -0.06f);
         body2.size = new Vector3(0.62f, 0.72f, 0.72f);
@@ -289,15 +289,15 @@ internal static class WheelchairType
             BoxCollider[] sensors = interactor.GetComponentsInChildren<BoxCollider>(includeInactive: true);
             for (var i = 0; i < sensors.Length; i++)
             {
-                ((Collider)sensors[i]).enabled = true;
-                ((Collider)sensors[i]).isTrigger = true;
+                sensors[i].enabled = true;
+                sensors[i].isTrigger = true;
                 sensors[i].center = Vector3.zero;
                 // The trigger's height is EnterTop minus EnterFloor, 1.05 - 0.47 = 0.58.
                 sensors[i].size = new Vector3(0.7f, EnterTop - EnterFloor, 0.9f);
-                ((Component)sensors[i]).transform.localScale = Vector3.one;
+                sensors[i].transform.localScale = Vector3.one;
 
                 // With several sensors, the last one's layer wins.
-                InteractionLayer = ((Component)sensors[i]).gameObject.layer;
+                InteractionLayer = sensors[i].gameObject.layer;
             }
         }
         else
@@ -310,7 +310,7 @@ internal static class WheelchairType
         Wheels(lv);
         Seat(lv);
 
-        Rigidbody hullBody = ((Component)lv).GetComponent<Rigidbody>();
+        Rigidbody hullBody = lv.GetComponent<Rigidbody>();
         hullBody.mass = MassKg;
         hullBody.drag = 0.15f;
 
@@ -347,9 +347,9 @@ internal static class WheelchairType
 
         if (lv.boundingBox != null)
         {
-            ((Component)lv.boundingBox).transform.localPosition = Vector3.zero;
-            ((Component)lv.boundingBox).transform.localRotation = Quaternion.identity;
-            ((Component)lv.boundingBox).transform.localScale = Vector3.one;
+            lv.boundingBox.transform.localPosition = Vector3.zero;
+            lv.boundingBox.transform.localRotation = Quaternion.identity;
+            lv.boundingBox.transform.localScale = Vector3.one;
             lv.boundingBox.center = new Vector3(0f, 0.55f, 0f);
             lv.boundingBox.size = new Vector3(0.7f, 1.1f, 0.9f);
         }
@@ -367,19 +367,19 @@ internal static class WheelchairType
     /// </summary>
     private static void Wheels(LandVehicle lv)
     {
-        Transform hull = ((Component)lv).transform;
+        Transform hull = lv.transform;
 
         Wheel? frontLeft = null;
         Wheel? frontRight = null;
         Wheel? rearLeft = null;
         Wheel? rearRight = null;
 
-        Wheel[] wheels = ((Component)hull).GetComponentsInChildren<Wheel>(includeInactive: true);
+        Wheel[] wheels = hull.GetComponentsInChildren<Wheel>(includeInactive: true);
         for (var i = 0; i < wheels.Length; i++)
         {
             // Names are lowered and stripped of "_" and spaces, so "Wheel_FL" and "wheel fl" both
             // give "fl".
-            string id = ((Object)wheels[i]).name.ToLowerInvariant().Replace("_", "").Replace(" ", "");
+            string id = wheels[i].name.ToLowerInvariant().Replace("_", "").Replace(" ", "");
             if (id.Contains("fl"))
             {
                 frontLeft = wheels[i];
@@ -418,21 +418,21 @@ internal static class WheelchairType
 
     private static void Place(LandVehicle lv, Wheel w, Vector3 centre, float radius, string pivotName)
     {
-        Transform hull = ((Component)lv).transform;
+        Transform hull = lv.transform;
 
-        ((Component)w).transform.SetParent(hull, worldPositionStays: false);
-        ((Component)w).transform.localPosition = centre + (Vector3.up * 0.02f);
-        ((Component)w).transform.localRotation = Quaternion.identity;
-        ((Component)w).transform.localScale = Vector3.one;
+        w.transform.SetParent(hull, worldPositionStays: false);
+        w.transform.localPosition = centre + (Vector3.up * 0.02f);
+        w.transform.localRotation = Quaternion.identity;
+        w.transform.localScale = Vector3.one;
 
         WheelCollider collider = w.wheelCollider;
         // A collider on the wheel's own transform already sits at the wheel's place.
-        if ((Object)((Component)collider).transform != (Object)((Component)w).transform)
+        if (collider.transform != w.transform)
         {
             // A collider on a child of the wheel is reset to the wheel's own place.
-            ((Component)collider).transform.localPosition = Vector3.zero;
-            ((Component)collider).transform.localRotation = Quaternion.identity;
-            ((Component)collider).transform.localScale = Vector3.one;
+            collider.transform.localPosition = Vector3.zero;
+            collider.transform.localRotation = Quaternion.identity;
+            collider.transform.localScale = Vector3.one;
         }
 
         collider.center = Vector3.zero;
@@ -449,7 +449,7 @@ internal static class WheelchairType
 
         // The pivots are named for the rig, and Chassis finds the rims by these names.
         Transform container = new GameObject(pivotName + "_Container").transform;
-        container.SetParent(((Component)w).transform, worldPositionStays: false);
+        container.SetParent(w.transform, worldPositionStays: false);
         Transform model = new GameObject(pivotName).transform;
         model.SetParent(container, worldPositionStays: false);
 
@@ -462,16 +462,16 @@ internal static class WheelchairType
         AudioSource? tyre = null;
         if (w.DriftAudioSource != null)
         {
-            tyre = ((Component)w.DriftAudioSource).GetComponentInChildren<AudioSource>(includeInactive: true);
+            tyre = w.DriftAudioSource.GetComponentInChildren<AudioSource>(includeInactive: true);
         }
 
         if (tyre != null)
         {
-            ((Behaviour)tyre).enabled = true;
+            tyre.enabled = true;
         }
         else
         {
-            Core.Log.Warning("[Wheelchair] wheel " + ((Object)w).name + " has no tyre sound - it slides silently.");
+            Core.Log.Warning("[Wheelchair] wheel " + w.name + " has no tyre sound - it slides silently.");
         }
 
         // Drift audio is on only when a tyre source was found.
@@ -509,31 +509,31 @@ internal static class WheelchairType
             driver = seats[0]; // No seat is marked as the driver's: the first one is taken.
         }
 
-        ((Component)driver).transform.SetParent(((Component)lv).transform, worldPositionStays: false);
-        ((Component)driver).transform.localPosition = new Vector3(0f, 0.5f, -0.12f);
-        ((Component)driver).transform.localRotation = Quaternion.identity;
-        ((Component)driver).transform.localScale = Vector3.one;
+        driver.transform.SetParent(lv.transform, worldPositionStays: false);
+        driver.transform.localPosition = new Vector3(0f, 0.5f, -0.12f);
+        driver.transform.localRotation = Quaternion.identity;
+        driver.transform.localScale = Vector3.one;
 
         for (var i = 0; i < seats.Length; i++)
         {
             VehicleSeat seat = seats[i];
-            if (seat != null && (Object)seat != (Object)driver)
+            if (seat != null && seat != driver)
             {
-                ((Component)seat).gameObject.SetActive(false);
+                seat.gameObject.SetActive(false);
             }
         }
 
         // The array is left with the driver alone, so the seat index is always 0.
         lv.Seats = Compat.Interop.Arr(new[] { driver });
 
-        Transform? exits = Find(((Component)lv).transform, "ExitPoints");
+        Transform? exits = Find(lv.transform, "ExitPoints");
         if (exits == null)
         {
             Core.Log.Warning("[Wheelchair] the donor has no ExitPoints - leaving drops the player at the car's old doors.");
             return;
         }
 
-        exits.SetParent(((Component)lv).transform, worldPositionStays: false);
+        exits.SetParent(lv.transform, worldPositionStays: false);
         exits.localPosition = Vector3.zero;
         exits.localRotation = Quaternion.identity;
         exits.localScale = Vector3.one;

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using WelteNia.Compat;
 using WelteNia.Localization;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
@@ -366,10 +365,10 @@ namespace Rollin.Tuning
                     Collider home;
                     // Entries are keyed by the interactable's native pointer and removed once
                     // restored, so each hull holds at most one saved collider.
-                    if (Cargo._labelHome.TryGetValue(((Il2CppObjectBase)io).Pointer, out home))
+                    if (Cargo._labelHome.TryGetValue(io.Pointer, out home))
                     {
                         io.displayLocationCollider = home;
-                        Cargo._labelHome.Remove(((Il2CppObjectBase)io).Pointer);
+                        Cargo._labelHome.Remove(io.Pointer);
                     }
 
                     return;
@@ -377,9 +376,9 @@ namespace Rollin.Tuning
 
                 // Only the first hover of a run saves the collider. Later hovers would otherwise
                 // save the box trigger as the hull's own collider.
-                if (!Cargo._labelHome.ContainsKey(((Il2CppObjectBase)io).Pointer))
+                if (!Cargo._labelHome.ContainsKey(io.Pointer))
                 {
-                    Cargo._labelHome[((Il2CppObjectBase)io).Pointer] = io.displayLocationCollider;
+                    Cargo._labelHome[io.Pointer] = io.displayLocationCollider;
                 }
 
                 // The prompt is drawn at the box, and Hovered sets its message and state on the
