@@ -80,11 +80,11 @@ internal static class Boost {
     /// <summary>
     /// Starts at the cooldown so the first push can fire at once.
     /// </summary>
-    private static float _sinceLastPush = 1f;
+    private static float _sinceLastPush = PushCooldown;
     /// <summary>
     /// Starts at RechargeDelay so an unused tank refills straight away.
     /// </summary>
-    private static float _sinceNitro = 2f;
+    private static float _sinceNitro = RechargeDelay;
     /// <summary>
     /// Last tank step shown in the hint, in tenths; -1 forces the next hint update.
     /// </summary>
@@ -132,7 +132,7 @@ internal static class Boost {
         // Turns off a running nitro through the host before the chair id is forgotten.
         if (_nitroOn && _chair >= 0) SendNitro(_chair, false);
         _chair = -1; _factor = 1f;
-        _sprinting = _nitroOn = false; _sinceLastPush = 1f; _pushDrainLeft = 0f; _sinceNitro = 2f;
+        _sprinting = _nitroOn = false; _sinceLastPush = PushCooldown; _pushDrainLeft = 0f; _sinceNitro = RechargeDelay;
         _shownTank = -1; _tank.Clear(); ForceSprintUntil = ForceNitroUntil = -1f;
     }
 

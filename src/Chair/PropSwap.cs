@@ -495,7 +495,7 @@ internal static class PropSwap
         // The model child is checked as well because entering before it is attached would put the
         // player into an incomplete vehicle.
         if (vehicle != null && vehicle.IsSpawned && vehicle.IsPlayerOwned
-            && vehicle.transform.Find("RollinModel") != null)
+            && vehicle.transform.Find(WheelchairType.FrameName) != null)
         {
             Core.Log.Msg($"[Swap] entering vehicle net {_pendingEnter}.");
             _pendingEnter = -1;

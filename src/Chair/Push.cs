@@ -73,7 +73,7 @@ internal static class Push
     {
         // RollinModel is absent when WheelchairModel.Build found no prop to copy, and then the
         // chair gets no push trigger.
-        var frame = lv.transform.Find("RollinModel"); // the model, so the trigger tips with it
+        var frame = lv.transform.Find(WheelchairType.FrameName); // the model, so the trigger tips with it
         if (frame == null)
         {
             Core.Log.Warning("[Push] " + lv.name + " has no frame, no handles to push.");
@@ -367,7 +367,7 @@ internal static class Push
         var me = Player.Local;
         if (lv == null || me == null || !PlayerSingleton<PlayerMovement>.InstanceExists) return;
 
-        var model = lv.transform.Find("RollinModel") ?? lv.transform;
+        var model = lv.transform.Find(WheelchairType.FrameName) ?? lv.transform;
 
         var push = ChassisApi.For(lv)?.Push;
         if (push == null) return;

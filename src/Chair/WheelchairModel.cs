@@ -44,7 +44,7 @@ internal static class WheelchairModel
     {
         var frame = lv.transform;
         // Push.AddHandles and Push.LateTick look for this same RollinModel name.
-        if (frame.Find("RollinModel") != null) return;
+        if (frame.Find(WheelchairType.FrameName) != null) return;
 
         var template = FindTemplate();
         // No holder is made before this check, so a later Build can still try again.
@@ -54,7 +54,7 @@ internal static class WheelchairModel
             return;
         }
 
-        var holder = new GameObject("RollinModel").transform;
+        var holder = new GameObject(WheelchairType.FrameName).transform;
         holder.SetParent(frame, false);
 
         // Not keeping the world pose and then resetting the local pose puts the copy exactly on
@@ -95,10 +95,10 @@ internal static class WheelchairModel
 
         // Each Hang returns 1 or 0, so this counts 0 to 4 wheels on pivots.
         var wheels = 0;
-        wheels += Hang(lv, holder, copy.transform, "Wheel", "RimPivot_R");
-        wheels += Hang(lv, holder, copy.transform, "Wheel (1)", "RimPivot_L");
-        wheels += Hang(lv, holder, copy.transform, "SmallWheel", "CasterPivot_R");
-        wheels += Hang(lv, holder, copy.transform, "SmallWheel (1)", "CasterPivot_L");
+        wheels += Hang(lv, holder, copy.transform, "Wheel", WheelchairType.RimRight);
+        wheels += Hang(lv, holder, copy.transform, "Wheel (1)", WheelchairType.RimLeft);
+        wheels += Hang(lv, holder, copy.transform, "SmallWheel", WheelchairType.CasterRight);
+        wheels += Hang(lv, holder, copy.transform, "SmallWheel (1)", WheelchairType.CasterLeft);
 
         var paintable = PaintTargets(lv, copy.transform);
 

@@ -169,8 +169,8 @@ internal static class Effects
             oldHome = s.HatHome;
         }
 
-        s.PivotL ??= WheelchairType.Find(root, "RimPivot_L");
-        s.PivotR ??= WheelchairType.Find(root, "RimPivot_R");
+        s.PivotL ??= WheelchairType.Find(root, WheelchairType.RimLeft);
+        s.PivotR ??= WheelchairType.Find(root, WheelchairType.RimRight);
         // Part references are cleared on every scan so that removed parts drop out. The pivots
         // persist because ??= finds them once and keeps them.
         s.SpinL = s.SpinR = s.Hat = s.HatHome = s.Red = s.Blue = null;
@@ -190,7 +190,7 @@ internal static class Effects
             var n = t.name;
             // The neon is fitted only when it is a direct child of the root and has no rollin_neon
             // yet, so later scans skip it.
-            if (n == "Chassis_Tune_neon" && t.parent == root && t.Find("rollin_neon") == null)
+            if (n == Models.ChassisNeon && t.parent == root && t.Find(Models.SeatNeon) == null)
             {
                 Models.FitNeon(s.Lv, t); // the chair's neon halo, fitted once when the host lands
                 continue;
@@ -198,9 +198,9 @@ internal static class Effects
             if (!n.StartsWith("rollin_", StringComparison.Ordinal)) continue;
             switch (n)
             {
-                case "rollin_spin_L": s.SpinL = t; break;
-                case "rollin_spin_R": s.SpinR = t; break;
-                case "rollin_hat":
+                case Models.SpinLeft: s.SpinL = t; break;
+                case Models.SpinRight: s.SpinR = t; break;
+                case Models.Hat:
                     // The worn hat is still in the hierarchy under the head. It must not be taken
                     // as a fresh part, or it would become its own home.
                     if (oldHat != null && Interop.Same(t, oldHat)) break; // the old one, already being re-homed
@@ -208,13 +208,13 @@ internal static class Effects
                     s.HatHome = t.parent;
                     foreach (var r in t.GetComponentsInChildren<Renderer>(true)) s.HatRenderers.Add(r);
                     break;
-                case "rollin_blink_red": s.Red = t; break;
-                case "rollin_blink_blue": s.Blue = t; break;
-                case "rollin_smoke":
+                case Models.BlinkRed: s.Red = t; break;
+                case Models.BlinkBlue: s.Blue = t; break;
+                case Models.SmokePoint:
                     var fx = SmokeAt(s.Lv, t);
                     if (fx != null) s.Smokes.Add(fx);
                     break;
-                case "rollin_pulse": s.Pulses.Add(t); break;
+                case Models.Pulse: s.Pulses.Add(t); break;
             }
         }
 
@@ -385,7 +385,7 @@ internal static class Effects
     // the tailpipe is renamed so it is not tried again.
     private static ParticleSystem SmokeAt(LandVehicle lv, Transform point)
     {
-        var have = point.Find("rollin_smoke_fx");
+        var have = point.Find(Models.SmokeFx);
         // On a rescan the copy already made under this tailpipe is reused instead of stacking
         // duplicates.
         if (have != null) return have.GetComponent<ParticleSystem>();
@@ -402,7 +402,7 @@ internal static class Effects
         }
 
         var go = UnityEngine.Object.Instantiate(src.gameObject, point, false);
-        go.name = "rollin_smoke_fx";
+        go.name = Models.SmokeFx;
         go.transform.localPosition = Vector3.zero;
         go.transform.localRotation = Quaternion.identity;
         // Every renderer of the copy draws.
@@ -477,7 +477,7 @@ internal static class Effects
         var light = t.GetComponentInChildren<Light>(true);
         // Only the light's intensity is switched; the light component stays enabled.
         if (light != null) light.intensity = on ? 1.2f : 0f;
-        var lens = t.Find("rollin_on");
+        var lens = t.Find(Models.BlinkOn);
         var r = lens != null ? lens.GetComponent<Renderer>() : null;
         // Renderer.enabled is written only when it differs.
         if (r != null && r.enabled != on) r.enabled = on;

@@ -353,7 +353,7 @@ internal static class Menu
         foreach (var h in Horns.All)
             horn.Options.Add(new KeyValuePair<string, string>(h.Label, h.Name));
 
-        horn.Options.Add(new KeyValuePair<string, string>(L10n.N("Bicycle Horn"), "rollin_bicycle"));
+        horn.Options.Add(new KeyValuePair<string, string>(L10n.N("Bicycle Horn"), Sounds.BicycleHorn));
         _rows.Add(horn);
 
         // Every slot a chair can name, but only slots that have parts get a row.

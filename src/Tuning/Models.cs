@@ -120,8 +120,8 @@ internal static class Models
     {
         // Sports rims pass no stats, while muscle rims add grip. Both hide the stock wheels (see
         // Rims).
-        yield return Rims("rollin_rims_sport", L10n.N("Sports Rims"), 1200, "rim_sport", null);
-        yield return Rims("rollin_rims_muscle", L10n.N("Muscle Rims"), 1600, "rim_muscle", new TuningStats { Grip = 1.1f });
+        yield return Rims("rollin_rims_sport", L10n.N("Sports Rims"), 1200, GameMeshes.RimSport, null);
+        yield return Rims("rollin_rims_muscle", L10n.N("Muscle Rims"), 1600, GameMeshes.RimMuscle, new TuningStats { Grip = 1.1f });
 
         yield return Part("rollin_exhaust_twin", "exhaust", L10n.N("Twin Tailpipes"), 900,
             (Transform root) => TwinExhaust(root),
@@ -132,7 +132,7 @@ internal static class Models
             {
                 // The box is turned 12° about y, scaled so its longest side is 0.26 and hung by
                 // its top from the seat underside, so it sits below the seat.
-                var box = Game(root, "box", new Vector3(0f, SeatUnderside, 0.02f),
+                var box = Game(root, GameMeshes.Box, new Vector3(0f, SeatUnderside, 0.02f),
                     new Vector3(0f, 12f, 0f), 0.26f, Axis.Longest, Anchor.Top);
                 // Without a mesh the builder returns before any trigger is added, so the part
                 // exists but has nothing to open.
@@ -158,28 +158,28 @@ internal static class Models
             {
                 // The pole rises 0.22 above the canopy's foot at 1.54, so it runs up into the
                 // umbrella rather than stopping under it.
-                Pole(root, 1.54f + 0.22f);
+                Pole(root, UmbrellaFoot + 0.22f);
                 // The canopy is anchored by its bottom at the pole's x and z, and its wider
                 // horizontal side is scaled to 0.6.
-                Game(root, "umbrella", new Vector3(PoleFoot.x, 1.54f, PoleFoot.z),
+                Game(root, GameMeshes.Umbrella, new Vector3(PoleFoot.x, UmbrellaFoot, PoleFoot.z),
                     Vector3.zero, 0.6f, Axis.Widest, Anchor.Bottom);
             },
             new TuningStats { Mass = 0.9f });
 
         // Off to the side, no pole: it reaches for the armrest.
         yield return Part("rollin_radio", "audio", L10n.N("Armrest Radio"), 700,
-            (Transform root) => Pulsing(Game(root, "radio",
+            (Transform root) => Pulsing(Game(root, GameMeshes.Radio,
                 new Vector3(-0.29f, 0.72f, 0.15f), new Vector3(0f, -90f, 0f), 0.18f,
                 Axis.Longest, Anchor.Bottom, ownAxes: true)), null);
 
         // Stood up by its hat, faced forward by its beard.
         yield return Part("rollin_gnome", "mascot", L10n.N("Garden Gnome"), 3,
-            (Transform root) => Game(root, "gnome", new Vector3(0f, 0.52f, 0.16f),
+            (Transform root) => Game(root, GameMeshes.Gnome, new Vector3(0f, 0.52f, 0.16f),
                 Vector3.zero, 0.24f, Axis.Height, Anchor.Bottom, upBy: "Hat", faceBy: "Beard"), null);
 
         // A child of its own in the gnome's copy: only the hat is kept.
         yield return Part("rollin_hat_gnome", "hat", L10n.N("Gnome Hat"), 420,
-            (Transform root) => HatPiece(root, "gnome", "Hat", HandleX, Axis.Widest, 0.02f), null);
+            (Transform root) => HatPiece(root, GameMeshes.Gnome, "Hat", HandleX, Axis.Widest, 0.02f), null);
     }
 
     /// <summary>One part's description; its Build reads the chair's trim paint
@@ -209,7 +209,7 @@ internal static class Models
                     _trim = null;
                 }
             },
-            Fits = { ["rollin_wheelchair"] = new PartFit() },
+            Fits = { [WheelchairType.Code] = new PartFit() },
         };
     }
 
@@ -225,7 +225,7 @@ internal static class Models
                 new Vector3(-WheelchairType.BigWheel.x, WheelchairType.BigWheel.y, WheelchairType.BigWheel.z), 180f);
         }, stats);
         // The stock wheel objects are named here so the fit hides them while the rims are on.
-        part.Fits["rollin_wheelchair"].Hide.AddRange(StockRims);
+        part.Fits[WheelchairType.Code].Hide.AddRange(StockRims);
         return part;
     }
 
@@ -315,7 +315,7 @@ internal static class Models
         {
             // The copy keeps its own axes, turns by PipeTurn, is scaled so its longest side is 0.3
             // and is anchored by its front at PipeFront.
-            Transform main = Game(root, "tailpipe",
+            Transform main = Game(root, GameMeshes.Tailpipe,
                 new Vector3(side * PipeX, PipeTop, PipeFront), PipeTurn, PipeLength,
                 Axis.Longest, Anchor.Front, fallback: highlight, ownAxes: true);
             if (main == null)
@@ -372,7 +372,7 @@ internal static class Models
 
         // The can is scaled to 0.28 tall and anchored at its bottom front on the rack's origin, so
         // it extends toward −z. flatSideBack turns its wider side across the chair.
-        Transform piece = Game(rack, "jerrycan", Vector3.zero, Vector3.zero, 0.28f, Axis.Height,
+        Transform piece = Game(rack, GameMeshes.JerryCan, Vector3.zero, Vector3.zero, 0.28f, Axis.Height,
             Anchor.BottomFront, flatSideBack: true);
         if (piece == null)
         {
@@ -466,7 +466,7 @@ internal static class Models
         // The pole top equals the bar's anchor height, so the bar's bottom rests on the pole's
         // end.
         Pole(root, LightbarTop);
-        Transform bar = Game(root, "lightbar", new Vector3(PoleFoot.x, LightbarTop, PoleFoot.z),
+        Transform bar = Game(root, GameMeshes.Lightbar, new Vector3(PoleFoot.x, LightbarTop, PoleFoot.z),
             Vector3.zero, 0.38f, Axis.Widest, Anchor.Bottom);
         if (bar == null)
         {

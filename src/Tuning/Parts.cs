@@ -77,7 +77,7 @@ namespace Rollin.Tuning
                 Label = label,
                 Price = price,
                 Stats = stats,
-                Fits = { ["rollin_wheelchair"] = new PartFit() },
+                Fits = { [Chair.WheelchairType.Code] = new PartFit() },
             });
         }
 

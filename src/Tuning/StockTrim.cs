@@ -69,7 +69,7 @@ namespace Rollin.Tuning
         internal static void Apply(LandVehicle lv)
         {
             // The chair model is a child named RollinModel; a null vehicle takes the same path.
-            Transform a = lv != null ? lv.transform.Find("RollinModel") : null;
+            Transform a = lv != null ? lv.transform.Find(WheelchairType.FrameName) : null;
             if (a == null)
             {
                 Core.Log.Msg($"[StockTrim] net {Ids.Of(lv)} has no chair model yet - the trim follows when it is built.");
