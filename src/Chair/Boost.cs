@@ -219,11 +219,11 @@ internal static class Boost {
     /// <summary>Nitro drains its own tank; after a short rest the tank refills over time.</summary>
     private static void Nitro(LandVehicle lv, int id, float dt, bool input, bool forward) {
         float tank = Tank(id);
-        bool drivable = HasBooster(lv);
+        bool hasBooster = HasBooster(lv);
         bool pressed = (input && Input.GetKey(NitroKey)) || Time.time < ForceNitroUntil;
         // Nitro needs the booster, the key or a forced nitro, forward input unless forced, and
         // fuel left.
-        bool want = drivable & pressed && (forward || Time.time < ForceNitroUntil) && tank > 0f;
+        bool want = hasBooster && pressed && (forward || Time.time < ForceNitroUntil) && tank > 0f;
         if (want) {
             // A full tank lasts NitroSeconds of holding; 10 s drains 0.1 per second.
             tank = Mathf.Max(0f, tank - dt / NitroSeconds);
@@ -244,10 +244,10 @@ internal static class Boost {
             Core.Log.Msg($"[Boost] net {id} nitro {(want ? "on" : "off")}, tank {Pct(tank)}{(!want && tank <= 0f ? " (empty)" : "")}.");
         }
         // Tank fill in tenths: 0.46 rounds to 5 and shows 50%; without the booster the step is -1.
-        int step = drivable ? Mathf.RoundToInt(tank * 10f) : -1;
+        int step = hasBooster ? Mathf.RoundToInt(tank * 10f) : -1;
         if (step != _shownTank) {
             _shownTank = step;
-            if (drivable) {
+            if (hasBooster) {
                 // Registers the same hint id again, now with the percentage in its label.
                 ChassisApi.AddKeyHint("rollin.nitro", L10n.T("Nitro {0}%", step * 10), c => c.Driver && WheelchairType.Is(c.Vehicle) && HasBooster(c.Vehicle), () => NitroKey);
             }

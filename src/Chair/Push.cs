@@ -111,11 +111,11 @@ internal static class Push
     {
         // A push can be taken on an occupied wheelchair that nobody pushes yet, and only
         // while the local player pushes nothing else.
-        var space = lv != null && lv.IsOccupied
+        var available = lv != null && lv.IsOccupied
                     && !_pushers.ContainsKey(Ids.Of(lv)) && !LocalPushing;
 
         io.SetMessage("Push");
-        io.SetInteractableState(space ? InteractableObject.EInteractableState.Default
+        io.SetInteractableState(available ? InteractableObject.EInteractableState.Default
             : InteractableObject.EInteractableState.Disabled);
     }
 
@@ -247,8 +247,8 @@ internal static class Push
         }
 
         var lv = Ids.Find<LandVehicle>(vehicle);
-        var pushed = Ids.PlayerById(player);
-        if (lv == null || pushed == null)
+        var pusher = Ids.PlayerById(player);
+        if (lv == null || pusher == null)
         {
             Core.Log.Warning("[Push] pusher " + player + " on net " + vehicle + ": "
                 + (lv == null ? "vehicle" : "player") + " not found here.");
@@ -259,13 +259,13 @@ internal static class Push
         _pushers[vehicle] = player;
 
         // The pose goes through Chassis, which places the pusher behind the chair.
-        if (!ChassisApi.PoseAsPusher(pushed, lv, true))
+        if (!ChassisApi.PoseAsPusher(pusher, lv, true))
             Core.Log.Error("[Push] Chassis could not pose pusher " + player + " behind net " + vehicle
                 + " - they stand where they are.");
         else
             Core.Log.Msg("[Push] player " + player + " pushes net " + vehicle + ".");
 
-        if (pushed.IsLocalPlayer) StartLocal(vehicle);
+        if (pusher.IsLocalPlayer) StartLocal(vehicle);
     }
 
     internal static void OnInput(int vehicle, Vector2 input)

@@ -20,8 +20,8 @@ internal static class WheelchairProfile
     /// </summary>
     internal static void Register()
     {
-        var bestOffer = ChassisApi.Register(Build());
-        Core.Log.Msg("[Profile] 'rollin_wheelchair' " + (bestOffer
+        var inUse = ChassisApi.Register(Build());
+        Core.Log.Msg("[Profile] 'rollin_wheelchair' " + (inUse
             ? "registered with Chassis."
             : "registered, but a JSON file in UserData/Chassis overrides it."));
     }

@@ -275,9 +275,9 @@ internal static class WheelchairType
         GameObject body = new("RollinBody");
         body.transform.SetParent(hull, worldPositionStays: false);
         body.layer = hull.gameObject.layer;
-        BoxCollider body2 = body.AddComponent<BoxCollider>();
-        body2.center = new Vector3(0f, 0.68f, -0.06f);
-        body2.size = new Vector3(0.62f, 0.72f, 0.72f);
+        BoxCollider bodyCollider = body.AddComponent<BoxCollider>();
+        bodyCollider.center = new Vector3(0f, 0.68f, -0.06f);
+        bodyCollider.size = new Vector3(0.62f, 0.72f, 0.72f);
 
         if (interactor != null)
         {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Con = System.Globalization.CultureInfo;
+using System.Globalization;
 using MelonLoader;
 using Il2CppFishNet;
 using Il2CppScheduleOne.DevUtilities;
@@ -41,7 +41,7 @@ namespace Rollin.Net
             _synced = true;
             if (RollinNet.IsHost)
                 return;
-            RollinNet.ToHost("req.sync", Ids.Of(Player.Local).ToString(Con.InvariantCulture));
+            RollinNet.ToHost("req.sync", Ids.Of(Player.Local).ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>Host ONLY - the host's own requests dispatch here too.</summary>

@@ -359,8 +359,8 @@ namespace Rollin.Tuning
 
                 // While the local player is pushing, the box is ignored and the hull's own
                 // collider is put back.
-                BoxCollider bin = Push.LocalPushing ? null : Cargo.AimedBox(__instance);
-                if (bin == null)
+                BoxCollider aimed = Push.LocalPushing ? null : Cargo.AimedBox(__instance);
+                if (aimed == null)
                 {
                     Collider home;
                     // Entries are keyed by the interactable's native pointer and removed once
@@ -383,7 +383,7 @@ namespace Rollin.Tuning
 
                 // The prompt is drawn at the box, and Hovered sets its message and state on the
                 // hull's interactable.
-                io.displayLocationCollider = bin;
+                io.displayLocationCollider = aimed;
                 Cargo.Hovered(io);
             }
         }

@@ -390,12 +390,12 @@ internal static class GameMeshes
             Transform t = Copy(key, holder.transform, null);
             Bounds b    = Measure(holder.transform, t);
             // This counts renderers, not distinct materials.
-            int mats    = t.GetComponentsInChildren<MeshRenderer>(true).Length;
+            int renderers = t.GetComponentsInChildren<MeshRenderer>(true).Length;
             HashSet<string> names = new HashSet<string>();
             foreach (MeshRenderer r in t.GetComponentsInChildren<MeshRenderer>(true))
                 foreach (Material m in r.sharedMaterials)
                     names.Add(m == null ? "null" : m.name + " (" + (m.shader != null ? m.shader.name : "no shader") + ")");
-            return $"{key}: {PathOf(src)}, {mats} renderer(s), size {b.size.ToString("F2")}, {string.Join(", ", names)}";
+            return $"{key}: {PathOf(src)}, {renderers} renderer(s), size {b.size.ToString("F2")}, {string.Join(", ", names)}";
         }
         finally
         {

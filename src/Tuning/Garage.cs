@@ -198,9 +198,9 @@ namespace Rollin.Tuning
         {
             EnsureLoaded();
             // == restoring the filled boxes' contents ==
-            if (_cargo.TryGetValue(prop, out string vanished) && !Cargo.HasItems(lv))
+            if (_cargo.TryGetValue(prop, out string contents) && !Cargo.HasItems(lv))
             {
-                Cargo.LoadLater(lv, vanished);
+                Cargo.LoadLater(lv, contents);
                 Core.Log.Msg("[Garage] prop " + prop + ": its box contents go back into net " + Ids.Of(lv) + ".");
             }
             if (!_byProp.TryGetValue(prop, out var sel) || sel.Count == 0)
@@ -384,9 +384,9 @@ namespace Rollin.Tuning
             }
             // Spots are written only for chairs that are kept; a live vehicle's current position
             // and yaw replace the stored spot.
-            var pos = new HashSet<string>(_byProp.Keys, StringComparer.Ordinal);
-            pos.UnionWith(_cargo.Keys);
-            foreach (string key in pos)
+            var kept = new HashSet<string>(_byProp.Keys, StringComparer.Ordinal);
+            kept.UnionWith(_cargo.Keys);
+            foreach (string key in kept)
             {
                 var v = PropSwap.VehicleOf(key);
                 if (v != null)

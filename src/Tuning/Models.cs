@@ -302,11 +302,11 @@ internal static class Models
     {
         // The plain metal goes to the pipes and leads. The hangers use Trim, so they take the
         // chair's paint.
-        Material highlight = Flat(PipeMetal, 0.55f, 0.5f);
+        Material metal = Flat(PipeMetal, 0.55f, 0.5f);
         Material band = Trim(DarkSlate, 0.3f, 0.4f);
         // This gap, about 0.0667, is left between the pipe's underside and PipeTop. The lead
         // tube's axle sits at half the gap below PipeTop.
-        const float spinAirGap = 0.2f / 3f;
+        const float airGap = 0.2f / 3f;
 
         int built = 0;
         // Side +1 builds the right pipe and side -1 the left. A side whose copy fails is skipped,
@@ -317,7 +317,7 @@ internal static class Models
             // and is anchored by its front at PipeFront.
             Transform main = Game(root, GameMeshes.Tailpipe,
                 new Vector3(side * PipeX, PipeTop, PipeFront), PipeTurn, PipeLength,
-                Axis.Longest, Anchor.Front, fallback: highlight, ownAxes: true);
+                Axis.Longest, Anchor.Front, fallback: metal, ownAxes: true);
             if (main == null)
             {
                 continue;
@@ -327,15 +327,15 @@ internal static class Models
             Bounds mb = GameMeshes.Measure(root, main);
             // This lifts or drops the pipe so its lowest point lands at PipeTop − gap (0.454 −
             // 0.0667 ≈ 0.387), whatever the mesh's height.
-            main.localPosition += new Vector3(0f, PipeTop - (mb.min.y + spinAirGap), 0f);
+            main.localPosition += new Vector3(0f, PipeTop - (mb.min.y + airGap), 0f);
 
             float pipeX = side * PipeX;
-            float axle = PipeTop - spinAirGap * 0.5f;
+            float axle = PipeTop - airGap * 0.5f;
             if (side > 0f)
             {
                 // Only the right side logs, so each build writes one line.
                 Core.Log.Msg("[Models] tailpipe turned " + PipeTurn + ": " + mb.size.ToString("F3")
-                    + ", bore " + spinAirGap.ToString("F3") + ".");
+                    + ", bore " + airGap.ToString("F3") + ".");
             }
 
             // Both markers sit 0.5 behind the root at the pipe's x. The smoke marker sits at 0.484
@@ -344,7 +344,7 @@ internal static class Models
             Marker(root, NitroPoint, new Vector3(pipeX, axle, -0.5f));
 
             // A lead tube in the pipe's metal, from under the seat back to the pipe.
-            Tube(root, "lead", new Vector3(pipeX, axle, PipeLead), new Vector3(pipeX, axle, -0.22f), PipeBore, highlight);
+            Tube(root, "lead", new Vector3(pipeX, axle, PipeLead), new Vector3(pipeX, axle, -0.22f), PipeBore, metal);
             // Each side gets one hanger at every z in PipeHangers, just under the tube.
             foreach (float z in PipeHangers)
             {

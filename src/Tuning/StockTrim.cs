@@ -69,8 +69,8 @@ namespace Rollin.Tuning
         internal static void Apply(LandVehicle lv)
         {
             // The chair model is a child named RollinModel; a null vehicle takes the same path.
-            Transform a = lv != null ? lv.transform.Find(WheelchairType.FrameName) : null;
-            if (a == null)
+            Transform model = lv != null ? lv.transform.Find(WheelchairType.FrameName) : null;
+            if (model == null)
             {
                 Core.Log.Msg($"[StockTrim] net {Ids.Of(lv)} has no chair model yet - the trim follows when it is built.");
                 return;
@@ -82,11 +82,11 @@ namespace Rollin.Tuning
             Material tint = Models.TrimPaint(paint);
 
             int grips = 0, arms = 0, feet = 0;
-            foreach (MeshRenderer r in a.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (MeshRenderer r in model.GetComponentsInChildren<MeshRenderer>(true))
             {
                 // Wheels and attached tuning parts are skipped, so their submeshes are never
                 // repainted.
-                if (WheelchairModel.IsWheelMesh(r.name) || IsPart(r.transform, a))
+                if (WheelchairModel.IsWheelMesh(r.name) || IsPart(r.transform, model))
                     continue;
 
                 MeshFilter filter = r.GetComponent<MeshFilter>();
@@ -111,7 +111,7 @@ namespace Rollin.Tuning
                 {
                     // Submesh bounds are in mesh space and must be moved into the model frame
                     // before classification.
-                    Bounds b = ToFrame(mesh.GetSubMesh(i).bounds, r.transform, a);
+                    Bounds b = ToFrame(mesh.GetSubMesh(i).bounds, r.transform, model);
                     Piece piece = Classify(b.center, b.size);
                     if (piece == Piece.None)
                         continue;
