@@ -34,8 +34,8 @@ internal static class Push
 
     // The trigger behind the seat's back panel. It sits on the model, so it tips with the
     // chair.
-    private static readonly UnityEngine.Vector3 TriggerCentre = new UnityEngine.Vector3(0f, 0.98f, -0.55f);
-    private static readonly UnityEngine.Vector3 TriggerSize = new UnityEngine.Vector3(0.70f, 0.40f, 0.32f);
+    private static readonly Vector3 TriggerCentre = new Vector3(0f, 0.98f, -0.55f);
+    private static readonly Vector3 TriggerSize = new Vector3(0.70f, 0.40f, 0.32f);
 
     /// <summary>
     /// Only the host's checks decide who may push; every machine fills this from the "push"

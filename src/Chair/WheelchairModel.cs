@@ -148,21 +148,21 @@ internal static class WheelchairModel
 
     private static int PaintTargets(LandVehicle lv, Transform model)
     {
-        var vc = lv.GetComponent<Il2CppScheduleOne.Vehicles.VehicleColor>() ?? lv.GetComponentInChildren<Il2CppScheduleOne.Vehicles.VehicleColor>(true);
+        var vc = lv.GetComponent<VehicleColor>() ?? lv.GetComponentInChildren<VehicleColor>(true);
         if (vc == null)
         {
             Core.Log.Warning("[Wheelchair] the hull has no VehicleColor - paint and neon have no body on this chair.");
             return 0;
         }
 
-        var mine = new List<Il2CppScheduleOne.Vehicles.VehicleColor.BodyMesh>();
+        var mine = new List<VehicleColor.BodyMesh>();
         foreach (var mr in model.GetComponentsInChildren<MeshRenderer>(true))
         {
             // Wheels are left out of the body, so the repaint never touches them.
             if (Array.IndexOf(WheelMeshes, mr.name) >= 0) continue;
 
             // VehicleColor paints sharedMaterials[MaterialIndex] of each body mesh.
-            mine.Add(new Il2CppScheduleOne.Vehicles.VehicleColor.BodyMesh
+            mine.Add(new VehicleColor.BodyMesh
             {
                 Renderer = mr,
                 MaterialIndex = 0,
@@ -176,7 +176,7 @@ internal static class WheelchairModel
         }
 
         // This replaces the hull's body meshes entirely with the copy's frame meshes.
-        vc.BodyMeshes = new Il2CppReferenceArray<Il2CppScheduleOne.Vehicles.VehicleColor.BodyMesh>(mine.ToArray());
+        vc.BodyMeshes = new Il2CppReferenceArray<VehicleColor.BodyMesh>(mine.ToArray());
         return mine.Count;
     }
 
@@ -184,7 +184,7 @@ internal static class WheelchairModel
      * Vanilla ApplyColor paints every body mesh with the chair's colour. On a wheelchair
      * each frame mesh gets its own material back afterwards.
      */
-    internal static void KeepFrameColour(Il2CppScheduleOne.Vehicles.VehicleColor vc)
+    internal static void KeepFrameColour(VehicleColor vc)
     {
         if (vc == null || vc.BodyMeshes == null) return;
 

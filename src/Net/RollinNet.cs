@@ -126,9 +126,9 @@ namespace Rollin.Net
                 // The first method matching the prefix is patched; another matching method would
                 // not be.
                 MethodInfo target = typeof(QuestManager).GetMethods(
-                        System.Reflection.BindingFlags.Public |
-                        System.Reflection.BindingFlags.NonPublic |
-                        System.Reflection.BindingFlags.Instance)
+                        BindingFlags.Public |
+                        BindingFlags.NonPublic |
+                        BindingFlags.Instance)
                     .FirstOrDefault(m => m.Name.StartsWith(namePrefix, StringComparison.Ordinal));
                 if (target == null)
                 {
@@ -137,7 +137,7 @@ namespace Rollin.Net
                 }
                 h.Patch(target,
                     prefix: new HarmonyMethod(typeof(RollinNet).GetMethod(
-                        prefix, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));
+                        prefix, BindingFlags.Static | BindingFlags.NonPublic)));
                 Core.Log.Msg($"[Net] carrier patched: {target.Name}.");
             }
             catch (Exception e) { Core.Log.Error($"[Net] patching {namePrefix} failed - Rollin co-op stays local: {e.Message}"); }

@@ -220,7 +220,7 @@ namespace Rollin.Tuning
             // the LandVehicle.
             GameObject go = new GameObject(TriggerName);
             go.transform.SetParent(root, false);
-            go.layer = Rollin.Chair.WheelchairType.InteractionLayer;
+            go.layer = WheelchairType.InteractionLayer;
 
             // Width and depth get 0.02 on each side. The top is capped at 0.465 and the height is
             // at least 0.05. Example: min.y 0.2 and max.y 0.6 give top 0.465 and bottom 0.19, so

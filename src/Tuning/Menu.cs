@@ -211,9 +211,9 @@ internal static class Menu
         // vehicle, no LandVehicle on it, no wheelchair, or another driver.
         var player = Player.Local;
         var net = player != null ? player.CurrentVehicle : null;
-        var lv = net != null ? net!.GetComponent<LandVehicle>() : null;
+        var lv = net != null ? net.GetComponent<LandVehicle>() : null;
 
-        return lv != null && WheelchairType.Is(lv) && lv!.LocalPlayerIsDriver ? lv : null;
+        return lv != null && WheelchairType.Is(lv) && lv.LocalPlayerIsDriver ? lv : null;
     }
 
     /// <summary>
@@ -569,7 +569,7 @@ internal static class Menu
 
         foreach (var name in new[] { "OpenSans-SemiBold SDF", "OpenSans-Regular SDF", "LiberationSans SDF" })
             foreach (var f in all)
-                if (f != null && f!.name == name) return f;
+                if (f != null && f.name == name) return f;
 
         return all.Length > 0 ? all[0] : null;
     }
