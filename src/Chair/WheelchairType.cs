@@ -153,13 +153,13 @@ internal static class WheelchairType
         }
 
         // Cloned under an inactive parent, so Awake and Start do not fire on the copy.
-        var bin = new GameObject("Rollin_InactiveStaging");
-        bin.SetActive(false);
+        var staging = new GameObject("Rollin_InactiveStaging");
+        staging.SetActive(false);
 
         GameObject clone;
         try
         {
-            clone = Object.Instantiate(donor.gameObject, bin.transform, false);
+            clone = Object.Instantiate(donor.gameObject, staging.transform, false);
             // Deactivated before detaching, so leaving the inactive parent does not run Awake or
             // Start on the copy.
             clone.SetActive(false);
@@ -168,7 +168,7 @@ internal static class WheelchairType
         finally
         {
             // The staging object goes away whether or not the clone succeeded.
-            Object.DestroyImmediate(bin);
+            Object.DestroyImmediate(staging);
         }
 
         clone.name = "RollinWheelchair";

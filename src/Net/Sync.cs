@@ -74,7 +74,7 @@ namespace Rollin.Net
                 case "swap":    PropSwap.OnSwap(m.Arg(0), m.Int(1), m.Int(2)); break;
                 case "unswap":
                 {
-                    // Parse reads the exit position and yaw from the args; argument 0 is the id.
+                    // Parse reads the exit position and yaw from the args; argument 0 is the prop's key.
                     PropSwap.Parse(m.Args, out Vector3 exit, out float yaw);
                     PropSwap.OnUnswap(m.Arg(0), exit, yaw);
                     break;

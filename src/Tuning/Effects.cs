@@ -500,7 +500,7 @@ internal static class Effects
             if (p != null) p.localScale = scale;
     }
 
-    // -- research aid --------------------------------------------------------------------------
+    // -- for the console ----------------------------------------------------------------------
 
     private static string SmokeInfo(ParticleSystem ps)
     {

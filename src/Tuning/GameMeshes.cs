@@ -139,8 +139,8 @@ internal static class GameMeshes
         Transform bar      = Source(Lightbar);
         // The PoliceLight is looked for on the lightbar's direct parent, so a source found by the
         // fallback search at a different depth has no PoliceLight and returns false.
-        Transform bruiser  = bar != null ? bar.parent : null;
-        PoliceLight police = bruiser != null ? bruiser.GetComponent<PoliceLight>() : null;
+        Transform parent   = bar != null ? bar.parent : null;
+        PoliceLight police = parent != null ? parent.GetComponent<PoliceLight>() : null;
         if (police == null)
         {
             Core.Log.Warning("[GameMeshes] no PoliceLight beside the lightbar - the lenses keep their off colour.");
