@@ -835,7 +835,7 @@ internal static class Models
             lights[i].localPosition = new Vector3(0f, 0.419f, Mathf.Lerp(0.24f, -0.195f, (i + 0.5f) / lights.Count));
         }
 
-        Core.Log.Msg("[Models] neon on net " + Ids.Of(lv).ToString() + " moved under the seat (" + sides + "), "
+        Core.Log.Msg("[Models] neon on net " + Ids.Of(lv) + " moved under the seat (" + sides + "), "
             + lights.Count + " light(s)" + (stock != null ? ", strips along the seat." : ", lights only."));
     }
 
