@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using MelonLoader;
 using UnityEngine;
 using Chassis.Api;
+using Rollin.Chair;
 
 namespace Rollin.Tuning
 {
@@ -77,7 +78,7 @@ namespace Rollin.Tuning
                 Label = label,
                 Price = price,
                 Stats = stats,
-                Fits = { [Chair.WheelchairType.Code] = new PartFit() },
+                Fits = { [WheelchairType.Code] = new PartFit() },
             });
         }
 
